@@ -1393,7 +1393,7 @@ namespace VillageCompanion {
         /// </summary>
         void OnDestroy() {
             Close();
-            if (patches != null) patches.UnpatchSelf();
+            if (patches != null) patches.UnpatchAll(patches.Id);
             if (lineMaterial != null) Destroy(lineMaterial);
             if (paintMaterial != null) Destroy(paintMaterial);
             Instance = null;

@@ -139,7 +139,7 @@ namespace VillageCompanion
         /// With a token, only an exact match is returned, or null if none matches. With an empty
         /// token, the nearest allowed anchor is returned. Anchors with no owner are skipped.
         /// </summary>
-        internal static ZDO Find(long owner, Vector3 position, string token)
+        internal static ZDO Find(long owner, Vector3 position, string token = "")
         {
             ZDO best = null; float score = float.MaxValue;
             foreach (var anchor in Anchors())

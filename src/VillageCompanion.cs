@@ -118,7 +118,7 @@ namespace VillageCompanion
             // another player's ID by naming a character it does not control.
             return id == 0 || zdo.GetOwner() != sender ? null : new TribeMember { id = id, name = peer.m_playerName };
         }
-        internal static void Send(string action, string argument, long target)
+        internal static void Send(string action, string argument = "", long target = 0)
         {
             if (Instance == null || !Instance.ready || Player.m_localPlayer == null) { Feedback = "Tribe service is not ready."; return; }
             if (ZNet.instance.IsServer()) Instance.Request(ZNet.GetUID(), action, argument, target);
