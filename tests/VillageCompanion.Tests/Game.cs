@@ -38,6 +38,37 @@ namespace VillageCompanion.Tests {
       return output.ToString().Substring(start);
     }
 
+    public string Do(Action act, float seconds = 0.05f) {
+      int start = output.GetStringBuilder().Length;
+      act(); Wait(seconds);
+      return output.ToString().Substring(start);
+    }
+
+    public string Build(string prefab, Vector3 at) => WorldHost.Build(prefab, at, 0f);
+    public void Goto(Vector3 at) { WorldHost.Goto(at); Wait(0.05f); }
+    public void Aim(Vector3 at) { WorldHost.Aim(at); Wait(0.1f); }
+    public void Press(KeyCode key) { Input.Press(key); Wait(0.1f); }
+    public bool Click(string name) { bool found = Engine.Click(name, false); Wait(0.1f); return found; }
+    public string Screen() => string.Join("\n", WorldHost.Screen());
+
+    /// <summary>Spawns items in front of the player and walks over them.</summary>
+    public void Pickup(string prefab, int count) {
+      Vector3 at = Player.m_localPlayer.transform.position;
+      Console("spawn " + prefab + " " + count);
+      Goto(at + Player.m_localPlayer.transform.forward * 3f); Wait(1f); Goto(at);
+    }
+
+    /// <summary>Builds a Summon Anchor with materials the player picks up first.</summary>
+    public SummonAnchor Anchor(Vector3 at) {
+      Pickup("Wood", 5); Pickup("Stone", 2);
+      Assert.StartsWith("Built", Build("VC_SummonAnchor", at));
+      Wait(0.1f);
+      return UnityEngine.Object.FindObjectsByType<SummonAnchor>(FindObjectsSortMode.None)[0];
+    }
+
+    public static Villager Villager(string name) =>
+      Array.Find(UnityEngine.Object.FindObjectsByType<Villager>(FindObjectsSortMode.None), v => v.Human.m_name == name);
+
     public void Dispose() {
       System.Console.SetOut(original);
       Engine.Reset();

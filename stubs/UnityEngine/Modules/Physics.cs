@@ -188,6 +188,25 @@ namespace UnityEngine
         [SerializeField] CollisionDetectionMode m_CollisionDetection;
         Vector3 linear, angular;
         bool sleeping;
+        static readonly List<Rigidbody> bodies = new List<Rigidbody>();
+
+        static Rigidbody() { Engine.PhysicsStep += Move; }
+
+        public Rigidbody() { lock (bodies) bodies.Add(this); }
+
+        /// <summary>The only simulation: each frame a free body moves by its velocity (no gravity, no contacts).</summary>
+        static void Move()
+        {
+            List<Rigidbody> live;
+            lock (bodies) { bodies.RemoveAll(b => b == null); live = new List<Rigidbody>(bodies); }
+            float dt = Time.fixedDeltaTime;
+            foreach (Rigidbody body in live)
+            {
+                if (body.m_IsKinematic || body.sleeping || body.linear.sqrMagnitude < 1e-10f || !body.gameObject.activeInHierarchy) continue;
+                body.transform.position = body.transform.position + body.linear * dt;
+                if (body.m_LinearDamping > 0f) body.linear *= Mathf.Clamp01(1f - body.m_LinearDamping * dt);
+            }
+        }
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }

@@ -191,7 +191,23 @@ namespace UnityEngine
             }
         }
 
-        Rect ParentRect() => parent is RectTransform p ? p.rect : new Rect(0f, 0f, 0f, 0f);
+        /// <summary>
+        /// The parent's rect; a plain Transform holding (or under) a Canvas counts as the whole
+        /// screen centred on it, any other plain parent as an empty rect.
+        /// </summary>
+        Rect ParentRect()
+        {
+            if (parent is RectTransform p) return p.rect;
+            if (UnderCanvas(parent)) return new Rect(-Camera.ScreenWidth / 2f, -Camera.ScreenHeight / 2f, Camera.ScreenWidth, Camera.ScreenHeight);
+            return new Rect(0f, 0f, 0f, 0f);
+        }
+
+        static bool UnderCanvas(Transform t)
+        {
+            for (; t != null; t = t.parent)
+                if (t.GetComponent<Canvas>() != null) return true;
+            return false;
+        }
 
         Vector2 Size()
         {
@@ -235,6 +251,11 @@ namespace UnityEngine
                 Vector2 pivotOfParent = p.ScreenPivot();
                 Vector3 local = localPosition;
                 return new Vector2(pivotOfParent.x + local.x, pivotOfParent.y + local.y);
+            }
+            if (UnderCanvas(parent))
+            {
+                Vector3 offset = localPosition;
+                return new Vector2(Camera.ScreenWidth / 2f + offset.x, Camera.ScreenHeight / 2f + offset.y);
             }
             Vector3 world = position;
             return new Vector2(world.x, world.y);

@@ -100,7 +100,7 @@ public static partial class GameContent
         MonsterAI ai = go.AddComponent<MonsterAI>();
         ai.m_viewRange = 30f;
         ai.m_viewAngle = 90f;
-        ai.m_hearRange = 15f;
+        ai.m_hearRange = 5f;
         ai.m_randomMoveRange = 10f;
         ai.m_randomMoveInterval = 5f;
         ai.m_alertRange = 20f;
