@@ -27,8 +27,8 @@ internal static class VillagerTakeAll
     private static bool Prefix(Container __instance, ref bool __result)
     {
         VillagerInventory component = __instance.GetComponent<VillagerInventory>(); if (!component) return true;
-        // Take-all runs the other way round: it moves the player's items into the villager, and
-        // only on the owning client.
+        // Take-all moves the villager's items that may leave into the player's inventory, and only
+        // on the owning client.
         __result = component.Villager.View.IsOwner() && Player.m_localPlayer; if (__result) Player.m_localPlayer.GetInventory().MoveAll(component.Villager.Human.GetInventory());
         return false;
     }

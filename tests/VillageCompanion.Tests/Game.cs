@@ -49,6 +49,7 @@ namespace VillageCompanion.Tests {
     public void Aim(Vector3 at) { WorldHost.Aim(at); Wait(0.1f); }
     public void Press(KeyCode key) { Input.Press(key); Wait(0.1f); }
     public bool Click(string name) { bool found = Engine.Click(name, false); Wait(0.1f); return found; }
+    public bool Item(string grid, string item, bool right = false) { bool done = WorldHost.ClickItem(grid, item, right); Wait(0.1f); return done; }
     public string Screen() => string.Join("\n", WorldHost.Screen());
 
     /// <summary>Spawns items in front of the player and walks over them.</summary>
