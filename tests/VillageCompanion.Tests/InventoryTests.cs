@@ -51,8 +51,6 @@ namespace VillageCompanion.Tests {
       game.Console("villager spawn Sten");
       Villager sten = Game.Villager("Sten");
       sten.GetComponent<MonsterAI>().enabled = false;
-      Assert.False(sten.GetComponent<VillagerInventory>().Interact(Player.m_localPlayer, false, false) && false);
-      InventoryGui.instance.Hide();
       game.Goto(sten.transform.position - Player.m_localPlayer.transform.forward * 4.5f);
       Assert.False(sten.GetComponent<VillagerInventory>().Interact(Player.m_localPlayer, false, false));
       Assert.False(InventoryGui.IsVisible());

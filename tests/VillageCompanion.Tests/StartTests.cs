@@ -21,6 +21,7 @@ namespace VillageCompanion.Tests {
       Assert.Contains("GATHERER HUT READY parts=110", output);
       Assert.DoesNotContain("Prefab setup failed", output);
       Assert.DoesNotContain("HarmonyException", output);
+      Assert.Equal(59, HarmonyLib.Harmony.GetAllPatchedMethods().Count());
     }
 
     [Fact]
