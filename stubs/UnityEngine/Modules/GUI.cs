@@ -97,9 +97,9 @@ namespace UnityEngine
             set => skinValue = value;
         }
 
-        /// <summary>The elements drawn in the most recent frame that drew any, if that was this frame or the last.</summary>
+        /// <summary>The elements drawn in the most recent frame, if it drew any.</summary>
         internal static List<Element> Shown()
-            => frame >= Time.frameCount - 1 ? new List<Element>(drawing) : new List<Element>();
+            => frame == Time.frameCount ? new List<Element>(drawing) : new List<Element>();
 
         internal static bool RequestClick(string text)
         {
@@ -149,6 +149,7 @@ namespace UnityEngine
             string typed = pendingText;
             pendingText = null;
             changed = true;
+            drawing[drawing.Count - 1].Text = typed;
             return typed;
         }
 

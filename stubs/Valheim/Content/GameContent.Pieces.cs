@@ -1,5 +1,5 @@
 // Stand-in for the game's building pieces, the hammer's and cultivator's piece tables, crops and
-// wild pickables, written for this project.
+// wild pickables, trees, logs and rocks, written for this project.
 using System.Collections.Generic;
 using UnityEngine;
 using Category = Piece.PieceCategory;
@@ -43,6 +43,10 @@ public static partial class GameContent
         Pickable("Pickable_Stone", "Stone", 0f, false);
         Pickable("Pickable_Carrot", "Carrot", 0f, false);
         Pickable("Pickable_Turnip", "Turnip", 0f, false);
+        // Wild scenery: a tree, a fallen log and a rock.
+        Wild("Beech1", new Vector3(0.6f, 8f, 0.6f)).AddComponent<TreeBase>();
+        Wild("beech_log", new Vector3(0.6f, 0.6f, 4f)).AddComponent<TreeLog>();
+        Wild("rock1", new Vector3(2f, 1.5f, 2f)).AddComponent<Destructible>();
 
         var cultivator = new List<GameObject>
         {
@@ -187,6 +191,14 @@ public static partial class GameContent
         pickable.m_hideWhenPicked = hideWhenPicked ? visual : null;
         pickable.m_defaultEnabled = true;
         pickable.m_defaultPicked = false;
+        return go;
+    }
+
+    /// <summary>Solid wild scenery on layer static_solid: a placeholder mesh with its collider.</summary>
+    private static GameObject Wild(string name, Vector3 size)
+    {
+        GameObject go = Networked(name, "static_solid", true);
+        Scenery(go, "visual", Vector3.zero, size);
         return go;
     }
 
