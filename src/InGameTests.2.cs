@@ -287,7 +287,7 @@ namespace VillageCompanion
                 bool added = player.GetInventory().AddItem(hammer, 1);
                 // If the inventory is full, the hammer is dropped 2 m in front of the player
                 // instead.
-                if (!added) ItemDrop.DropItem(hammer.GetComponent<ItemDrop>().m_itemData.Clone(), 1, player.transform.position + player.transform.forward * 2f + Vector3.up, Quaternion.identity);
+                if (!added) { ItemDrop.ItemData copy = hammer.GetComponent<ItemDrop>().m_itemData.Clone(); copy.m_dropPrefab = hammer; ItemDrop.DropItem(copy, 1, player.transform.position + player.transform.forward * 2f + Vector3.up, Quaternion.identity); }
                 Plugin.Instance.Log("CREATIVE TEST hammer supplied; inventory=" + added);
             }
             player.SetNoPlacementCost(true);
