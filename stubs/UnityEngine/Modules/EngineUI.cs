@@ -29,13 +29,20 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>Releases the dragged item over the visible element named (or labelled) <paramref name="name"/>.</summary>
+        /// <summary>
+        /// Releases the dragged item over the visible element named (or labelled) <paramref name="name"/>.
+        /// Over an element that takes no drops, the drop goes to the last drawn one under the pointer that does.
+        /// </summary>
         public static bool Drop(string name)
         {
             GameObject target = FindElement(name, g => Has<IDropHandler>(g));
-            if (target == null) return false;
-            PointerEventData data = Pointer(target, false);
-            Send<IDropHandler>(target, h => h.OnDrop(data));
+            GameObject over = target ?? VisibleObjects().Find(g => g.name == name && g.transform is RectTransform);
+            if (over == null) return false;
+            PointerEventData data = Pointer(over, false);
+            if (target == null)
+                foreach (GameObject g in VisibleObjects())
+                    if (Has<IDropHandler>(g) && g.transform is RectTransform rt && rt.ScreenRect().Contains(data.position)) target = g;
+            if (target != null) Send<IDropHandler>(target, h => h.OnDrop(data));
             return true;
         }
 

@@ -106,16 +106,21 @@ public static class WorldHost
     public static void Goto(Vector3 position) => LocalPlayer().Teleport(position);
 
     /// <summary>
-    /// Places a piece of the hammer's table as the player does: the requirements are checked
-    /// (Player.HaveRequirements) and taken from the player's inventory, the player is its creator.
+    /// Places a piece of the hammer's (or the cultivator's) table as the player does: the
+    /// requirements are checked (Player.HaveRequirements) and taken from the player's inventory,
+    /// the player is its creator.
     /// </summary>
     public static string Build(string prefab, Vector3 position, float yaw)
     {
         Player player = LocalPlayer();
-        GameObject hammer = ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab("Hammer");
-        PieceTable table = hammer == null ? null : hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
-        GameObject source = table == null ? null : table.m_pieces.Find(p => p != null && p.name == prefab);
-        if (source == null) return "Build: " + prefab + " is not a hammer piece.";
+        GameObject source = null;
+        foreach (string tool in new[] { "Hammer", "Cultivator" })
+        {
+            GameObject item = ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab(tool);
+            PieceTable table = item == null ? null : item.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+            if (source == null && table != null) source = table.m_pieces.Find(p => p != null && p.name == prefab);
+        }
+        if (source == null) return "Build: " + prefab + " is not a hammer or cultivator piece.";
         Piece piece = source.GetComponent<Piece>();
         if (piece == null || piece.m_resources == null || piece.m_resources.Length == 0) return "Build: " + prefab + " has no requirements.";
         GameObject placed = player.PlacePiece(piece, position, Quaternion.Euler(0f, yaw, 0f));
