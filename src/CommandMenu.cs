@@ -678,7 +678,11 @@ namespace VillageCompanion {
                 for (int i=0;i<5;i++)
                     routeLine.SetPosition(i,HaulArea.CellCorner(cell,gridYaw,i));
             if (Input.GetKeyDown(KeyCode.E)) {
-                if (points.Count == 0) SetHint("Paint an area before pressing E.");
+                // The hint is rewritten next frame, so the notice keeps the message on screen.
+                if (points.Count == 0) {
+                    SetHint("Paint an area before pressing E.");
+                    VillagerInventory.Notice("Paint an area before pressing E.");
+                }
                 else try {
                     // All farmers are checked before any assignment, so a missing cultivator means
                     // nobody receives the area.
