@@ -106,16 +106,20 @@ public static class WorldHost
     public static void Goto(Vector3 position) => LocalPlayer().Teleport(position);
 
     /// <summary>
-    /// Places a piece of the held build tool's table (the hammer's when no build tool is held) as
-    /// the player does: the requirements are checked (Player.HaveRequirements) and taken from the
-    /// player's inventory, the player is its creator.
+    /// Places a piece of the held build tool's table (else the hammer's or the cultivator's, as
+    /// the player takes up the tool) as the player does: the requirements are checked
+    /// (Player.HaveRequirements) and taken from the player's inventory, the player is its creator.
     /// </summary>
     public static string Build(string prefab, Vector3 position, float yaw)
     {
         Player player = LocalPlayer();
-        GameObject hammer = ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab("Hammer");
-        PieceTable table = player.GetRightItem()?.m_shared.m_buildPieces ??
-            (hammer == null ? null : hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces);
+        var tables = new List<PieceTable> { player.GetRightItem()?.m_shared.m_buildPieces };
+        foreach (string tool in new[] { "Hammer", "Cultivator" })
+        {
+            GameObject item = ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab(tool);
+            if (item != null) tables.Add(item.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces);
+        }
+        PieceTable table = tables.Find(t => t != null && t.m_pieces.Exists(p => p != null && p.name == prefab));
         GameObject source = table == null ? null : table.m_pieces.Find(p => p != null && p.name == prefab);
         if (source == null) return "Build: " + prefab + " is not a piece of the build tool.";
         Piece piece = source.GetComponent<Piece>();
