@@ -48,6 +48,8 @@ static class Program {
       case "/type": Engine.SetFocusedInput(rest); break;
       case "/build": System.Console.WriteLine(WorldHost.Build(words[1], Point(words, 2), words.Length > 5 ? Number(words[5]) : 0f)); break;
       case "/join": WorldHost.Join(rest); break;
+      case "/remove": System.Console.WriteLine(WorldHost.Remove(Point(words, 1))); break;
+      case "/rpc": if (!WorldHost.Rpc(words[1], words[2], words[3..])) System.Console.WriteLine("Host: no handler " + words[2]); break;
       case "/screen": foreach (string shown in WorldHost.Screen()) System.Console.WriteLine("Screen: " + shown); break;
       default: System.Console.WriteLine("Host: unknown line " + words[0]); return;
     }
@@ -55,7 +57,15 @@ static class Program {
   }
 
   static void Run(float seconds) {
-    do { Engine.Step(Frame); seconds -= Frame; } while (seconds > 0.0001f);
+    do { Engine.Step(Frame); seconds -= Frame; Sent(); } while (seconds > 0.0001f);
+  }
+
+  /// <summary>Prints what the server sent to each remote player.</summary>
+  static void Sent() {
+    foreach (ZNetPeer peer in ZNet.instance.GetPeers()) {
+      foreach (ZRoutedRpc.RoutedCall call in peer.m_received) System.Console.WriteLine("To " + peer.m_playerName + ": " + call);
+      peer.m_received.Clear();
+    }
   }
 
   static void Report(bool found, string name) { if (!found) System.Console.WriteLine("Host: no visible UI element " + name); }

@@ -41,6 +41,7 @@ public static partial class GameContent
         Pickable("Pickable_Thistle", "Thistle", 240f, true);
         Pickable("Pickable_Flint", "Flint", 0f, false);
         Pickable("Pickable_Stone", "Stone", 0f, false);
+        Pickable("Pickable_Branch", "Wood", 0f, false);
         Pickable("Pickable_Carrot", "Carrot", 0f, false);
         Pickable("Pickable_Turnip", "Turnip", 0f, false);
 

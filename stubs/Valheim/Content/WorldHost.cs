@@ -7,9 +7,10 @@ using Object = UnityEngine.Object;
 
 public static class WorldHost
 {
-    /// <summary>Meadows ruins placed when a world starts: name and position (far from the start).</summary>
+    /// <summary>Meadows ruins placed when a world starts: name and position (one within 110 m of the start).</summary>
     private static readonly (string name, Vector3 position)[] s_ruins =
     {
+        ("WoodHouse2", new Vector3(60f, ZoneSystem.GroundHeight, 60f)),
         ("WoodHouse1", new Vector3(300f, ZoneSystem.GroundHeight, 0f)),
         ("WoodHouse2", new Vector3(-250f, ZoneSystem.GroundHeight, 250f)),
         ("WoodHouse1", new Vector3(0f, ZoneSystem.GroundHeight, -320f)),
@@ -152,6 +153,29 @@ public static class WorldHost
         peer.m_refPos = at;
         System.Console.WriteLine("Player " + playerName + " connected (peer " + peer.m_uid + ", player " + id + ").");
         return peer;
+    }
+
+    /// <summary>The hammer's remove: the removable piece at a point within the player's reach goes (WearNTear.Remove).</summary>
+    public static string Remove(Vector3 point)
+    {
+        if (Vector3.Distance(LocalPlayer().GetEyePoint(), point) > 8f) return "Remove: out of reach.";
+        foreach (Collider collider in Physics.OverlapSphere(point, 0.5f))
+        {
+            Piece piece = collider.GetComponentInParent<Piece>();
+            WearNTear wear = piece == null ? null : piece.GetComponent<WearNTear>();
+            if (wear == null || !piece.CanBeRemoved()) continue;
+            wear.Remove();
+            return "Removed " + piece.name;
+        }
+        return "Remove: no removable piece there.";
+    }
+
+    /// <summary>A joined remote player's game client sends a routed RPC (text arguments, converted to the handler's types).</summary>
+    public static bool Rpc(string playerName, string method, string[] args)
+    {
+        ZNetPeer peer = ZNet.instance.GetPeers().Find(p => p.m_playerName == playerName);
+        if (peer == null) throw new InvalidOperationException("No remote player " + playerName + ".");
+        return ZRoutedRpc.instance.Deliver(peer.m_uid, method, args);
     }
 
     /// <summary>What the screen shows: visible UI texts and buttons, the centre message, the hover text.</summary>

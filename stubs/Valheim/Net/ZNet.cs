@@ -70,7 +70,27 @@ public class ZNet : MonoBehaviour
             ZDO character = ZDOMan.instance.GetZDO(peer.m_characterID);
             if (character != null) peer.m_refPos = character.GetPosition();
         }
+        // As the game hands objects over: a persistent object outside its owner's active area
+        // passes to the player (this one first, then the peers) whose area holds it.
+        if (m_peers.Count == 0) return;
+        foreach (ZDO zdo in ZDOMan.instance.GetAllZDOs())
+        {
+            if (!zdo.Persistent || Holds(zdo.GetOwner(), zdo.GetPosition())) continue;
+            if (Holds(s_uid, zdo.GetPosition())) zdo.SetOwner(s_uid);
+            else foreach (ZNetPeer peer in m_peers) if (Holds(peer.m_uid, zdo.GetPosition())) { zdo.SetOwner(peer.m_uid); break; }
+        }
     }
+
+    /// <summary>A player's active area: its 64 m zone and the eight around it.</summary>
+    private bool Holds(long uid, Vector3 point)
+    {
+        ZNetPeer peer = uid == s_uid ? null : GetPeer(uid);
+        if (uid != s_uid && peer == null) return false;
+        Vector3 at = peer == null ? GetReferencePosition() : peer.m_refPos;
+        return Mathf.Abs(Zone(point.x) - Zone(at.x)) <= 1 && Mathf.Abs(Zone(point.z) - Zone(at.z)) <= 1;
+    }
+
+    private static int Zone(float coordinate) => Mathf.FloorToInt((coordinate + 32f) / 64f);
 
     /// <summary>Where this peer's view of the world is centred: the local player.</summary>
     public Vector3 GetReferencePosition() =>
@@ -321,6 +341,8 @@ public class ZRoutedRpc
         object value = index < args.Length ? args[index] : null;
         if (value is T typed) return typed;
         if (value == null) return default(T);
+        if (value is string id && typeof(T) == typeof(ZDOID))
+            return (T)(object)new ZDOID(long.Parse(id.Split(':')[0]), uint.Parse(id.Split(':')[1]));
         if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(typeof(T)))
             return (T)Convert.ChangeType(value, typeof(T));
         return (T)value;
