@@ -133,20 +133,22 @@ namespace VillageCompanion
             {
                 TribeStore next = JsonUtility.FromJson<TribeStore>(json);
                 Validate(next);
-                if (Player.m_localPlayer != null)
-                {
-                    long me = Player.m_localPlayer.GetPlayerID();
-                    // Shows a notice only for invitations that are new compared with the previous
-                    // state, so the 3 second resync does not repeat it.
-                    foreach (TribeRecord t in next.tribes)
-                        if (t.invites.Contains(me) && !State.tribes.Exists(old => old.id == t.id && old.invites.Contains(me)))
-                            VillagerInventory.Notice("Tribe invitation from " + t.name + ". Open . > Tribe to accept.");
-                }
+                Announce(State, next);
                 // An empty feedback string keeps the current message, since broadcasts to other
                 // peers carry "".
                 State = next; if (!string.IsNullOrEmpty(feedback)) Feedback = feedback;
             }
             catch (Exception e) { Plugin.Instance.Log("Tribe state rejected: " + e.Message); }
+        }
+        private static void Announce(TribeStore previous, TribeStore next)
+        {
+            if (Player.m_localPlayer == null) return;
+            long me = Player.m_localPlayer.GetPlayerID();
+            // Shows a notice only for invitations that are new compared with the previous
+            // state, so the 3 second resync does not repeat it.
+            foreach (TribeRecord t in next.tribes)
+                if (t.invites.Contains(me) && !previous.tribes.Exists(old => old.id == t.id && old.invites.Contains(me)))
+                    VillagerInventory.Notice("Tribe invitation from " + t.name + ". Open . > Tribe to accept.");
         }
         private void Reply(long sender, string feedback)
         {
@@ -176,7 +178,7 @@ namespace VillageCompanion
                 // .bak, so an interrupted write cannot leave a half-written save.
                 Directory.CreateDirectory(Path.GetDirectoryName(path)); string tmp = path + ".tmp"; File.WriteAllText(tmp, JsonUtility.ToJson(State, true));
                 if (File.Exists(path)) File.Replace(tmp, path, path + ".bak"); else File.Move(tmp, path);
-                Reply(sender, feedback);
+                Reply(sender, feedback); Announce(backup, State);
                 // Every other peer gets the new state without feedback, so only the requester sees
                 // the result message.
                 foreach (ZNetPeer peer in ZNet.instance.GetPeers()) if (peer.m_uid != sender) Reply(peer.m_uid, "");
