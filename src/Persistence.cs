@@ -25,6 +25,8 @@ namespace VillageCompanion
     void Awake()
     {
       villager = GetComponent<Villager>();
+      // Ownership held from the start is no gain, so the first Update leaves the restore to Start.
+      lastOwner = villager.View.IsOwner();
     }
 
     IEnumerator Start()
