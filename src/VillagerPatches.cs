@@ -64,7 +64,7 @@ internal static class VillagerInventoryHint
         __result = __instance.m_name + "\n<color=yellow><b>[E]</b></color> " + claimant;
         VillagerRoutine routine = __instance.GetComponent<VillagerRoutine>();
         ZDO zdo = __instance.GetComponent<ZNetView>().GetZDO();
-        if (Settlement.Paused(zdo)) __result += "\n" + (zdo.GetBool("vc_workerSleeping") ? "Sleeping" : routine != null && routine.Status != "" ? routine.Status : "Settlement routine");
+        if (Settlement.Paused(zdo)) __result += "\n" + (routine != null && routine.Status != "" ? routine.Status : zdo.GetBool("vc_workerSleeping") ? "Sleeping" : "Settlement routine");
     }
 }
 
