@@ -37,6 +37,7 @@ public class ZNet : MonoBehaviour
     private string m_worldName = "";
     private string m_dataDir = "";
     private long m_worldUID;
+    private bool m_isServer = true;
     private double m_netTimeAtStart;
     private double m_unityTimeAtStart;
     private List<ZNetPeer> m_peers;
@@ -124,7 +125,7 @@ public class ZNet : MonoBehaviour
 
     public static long GetUID() => s_uid;
 
-    public bool IsServer() => true;
+    public bool IsServer() => m_isServer;
     public bool IsDedicated() => false;
     public long GetWorldUID() => m_worldUID;
     public string GetWorldName() => m_worldName;
