@@ -97,6 +97,7 @@ public class Attack
             ItemDrop.ItemData ammo;
             if (!UseAmmo(out ammo)) return;
             FireProjectileBurst();
+            m_character.DrainEquipedItemDurability(m_weapon, 1f);
         }
         else DoMeleeAttack();
     }

@@ -11,7 +11,7 @@ public static partial class GameContent
         BuildPlayer();
 
         Humanoid skeleton = Creature("Skeleton", "$enemy_skeleton", Faction.Undead, 40f, 1.8f, 0.4f);
-        skeleton.m_defaultItems = new[] { Get("Bow"), Get("ArrowWood") };
+        skeleton.m_defaultItems = new[] { Get("skeleton_bow") };
         skeleton.m_randomWeapon = new[] { Get("skeleton_sword") };
         Drops(skeleton, "TrophySkeleton", 0.1f);
 

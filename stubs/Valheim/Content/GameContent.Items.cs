@@ -69,6 +69,10 @@ public static partial class GameContent
         Weapon("hen_peck", ItemType.OneHandedWeapon, SkillType.None, new DamageTypes { m_pierce = 2f }, 100f);
         Weapon("troll_punch", ItemType.OneHandedWeapon, SkillType.None, new DamageTypes { m_blunt = 50f }, 100f);
         Weapon("skeleton_sword", ItemType.OneHandedWeapon, SkillType.Swords, new DamageTypes { m_slash = 15f }, 100f);
+        // The skeleton's bow shoots arrows of its own: it has no ammunition to run out of.
+        Bow("skeleton_bow", new DamageTypes { m_pierce = 22f }, 100f);
+        Drop("skeleton_bow").m_itemData.m_shared.m_ammoType = "";
+        Drop("skeleton_bow").m_itemData.m_shared.m_attack.m_attackProjectile = arrow.m_attack.m_attackProjectile;
     }
 
     /// <summary>Builds the tools once their piece tables exist (BuildPieces calls this).</summary>

@@ -108,6 +108,12 @@ public class Minimap : MonoBehaviour
 
     public void SetMapMode(MapMode mode) { m_mode = mode; }
 
+    /// <summary>The Map key opens and closes the large map.</summary>
+    private void Update()
+    {
+        if (ZInput.GetButtonDown("Map") && !Console.IsVisible()) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
+    }
+
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, PlatformUserID author = default(PlatformUserID))
     {
         var pin = new PinData { m_pos = pos, m_type = type, m_name = name ?? "", m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_author = author };

@@ -104,10 +104,15 @@ public class ZNetView : MonoBehaviour
         m_functions[name.GetStableHashCode()] = handler;
     }
 
-    // RPC invocation: the owner's handler runs at once; every peer is this process.
+    // RPC invocation: the owner's handler runs at once; a call to an object a remote peer owns is
+    // routed to that peer.
 
-    public void InvokeRPC(string method, params object[] parameters) =>
-        HandleRPC(ZNet.GetUID(), method, parameters);
+    public void InvokeRPC(string method, params object[] parameters)
+    {
+        if (m_zdo != null && m_zdo.HasOwner() && !m_zdo.IsOwner() && ZRoutedRpc.instance != null)
+            ZRoutedRpc.instance.InvokeRoutedRPC(m_zdo.GetOwner(), method, parameters);
+        else HandleRPC(ZNet.GetUID(), method, parameters);
+    }
 
     public void InvokeRPC(long targetID, string method, params object[] parameters) =>
         HandleRPC(ZNet.GetUID(), method, parameters);
