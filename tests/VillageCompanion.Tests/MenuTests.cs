@@ -169,6 +169,8 @@ namespace VillageCompanion.Tests {
         Assert.Contains("Text: Boars: 4", game.Screen());
         Assert.Equal(4, bo.GetComponent<VillagerAnimalKeeper>().Keep("Boar"));
         Assert.Equal(50, AnimalKeeperRules.Keep(51));
+        game.Click("Stop work / stand here");
+        Assert.Contains("Place villager assigned to 2 villagers.", game.Screen());
       }
     }
 
