@@ -361,7 +361,9 @@ namespace VillageCompanion {
                 }
                 if (Input.GetKeyDown(KeyCode.E) && Time.frameCount > stageFrame) {
                     if (selection.Count == 0) {
+                        // The hint is rewritten next frame, so the notice keeps the message on screen.
                         SetHint("Click at least one villager before pressing E.");
+                        VillagerInventory.Notice("Click at least one villager before pressing E.");
                         return;
                     }
                     Plugin.Instance.Log(

@@ -84,8 +84,8 @@ namespace VillageCompanion.Tests {
         Assert.Contains("Menu selection=added villager=Sten", Pick(game, sten));
         Assert.Contains("Follow me · 1 selected", game.Screen());
         Assert.Contains("Menu selection=removed villager=Sten", game.Do(() => Input.Press(KeyCode.Mouse0), 0.1f));
-        game.Do(() => Input.Press(KeyCode.E));
-        Assert.Contains("Click at least one villager before pressing E.", game.Screen());
+        game.Do(() => Input.Press(KeyCode.E), 0.5f);
+        Assert.Contains("Center: Click at least one villager before pressing E.", game.Screen());
         bo.View.GetZDO().Set("vc_claimant", 42L);
         bo.View.GetZDO().Set("vc_claimantName", "Ulla");
         game.Aim(bo.transform.position + Vector3.up);
