@@ -76,7 +76,7 @@ namespace VillageCompanion.Tests {
       game.Goto(MineSpot - new Vector3(0f, 0f, 3f));
       game.Aim(MineSpot + Vector3.up); game.Press(KeyCode.E);
       Assert.Contains("Center: Obtain copper ore yourself before using a mine.", game.Screen());
-      game.Pickup("CopperOre", 1);
+      game.Pickup("CopperOre", 1); game.Pickup("TinOre", 1);
       game.Goto(MineSpot - new Vector3(0f, 0f, 4.6f));
       game.Aim(MineSpot + Vector3.up); game.Press(KeyCode.E);
       Assert.Contains("Center: Move closer to the mine.", game.Screen());
@@ -85,10 +85,9 @@ namespace VillageCompanion.Tests {
       Assert.Equal(Player.m_localPlayer.GetPlayerID(), mine.Claimant);
       string screen = game.Screen();
       Assert.Contains("0/3 miners · 0 working / Copper · 1 per miner / 10 working minutes / Output: 0/8 stacks", screen);
-      Assert.Contains("Button: Copper\n", screen);
-      Assert.Contains("Button: Tin (disabled)", screen);
-      Assert.True(game.Click("Copper"));
-      Assert.Contains("Producing Copper ore.", game.Screen());
+      Assert.Contains("Button: Copper\nButton: Tin\nButton: Iron scrap (disabled)", screen);
+      Assert.True(game.Click("Tin"));
+      Assert.Contains("Tin · 1 per miner / 10 working minutes / Output: 0/8 stacks / Producing Tin ore.", game.Screen());
       Assert.True(game.Click("Open ore inventory"));
       Assert.Contains("Text: Mine output", game.Screen());
       game.Press(KeyCode.Escape);
@@ -116,8 +115,15 @@ namespace VillageCompanion.Tests {
       Assert.Contains("Miner appearance: Sten inside=True", shift);
       Assert.Contains("Mine produced ore=CopperOre mine=" + mine.Data.m_uid + " workers=1", shift);
       Assert.Equal(1, mine.Storage.GetInventory().CountItems("$item_copperore"));
-      EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0f;
+      Inventory output = mine.Storage.GetInventory();
+      while (output.AddItem(ObjectDB.instance.GetItemPrefab("CopperOre"), 1)) { }
       float progress = mine.Data.GetFloat("vc_mineProgress");
+      game.Wait(3f);
+      Assert.Equal(1, mine.WorkingCount());
+      Assert.Equal(progress, mine.Data.GetFloat("vc_mineProgress"));
+      output.RemoveAll();
+      EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0f;
+      progress = mine.Data.GetFloat("vc_mineProgress");
       game.Wait(3f);
       Assert.Equal(0, mine.WorkingCount());
       Assert.Equal(progress, mine.Data.GetFloat("vc_mineProgress"));
