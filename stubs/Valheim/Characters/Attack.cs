@@ -74,7 +74,8 @@ public class Attack
         if (m_done) return;
         if (m_character == null || m_character.IsDead()) { m_done = true; return; }
         m_time += dt;
-        if (!m_triggered && m_time >= (m_bowDraw ? Mathf.Max(m_triggerDelay, m_drawDurationMin) : m_triggerDelay))
+        // A player's bow draw fires when the attack is released.
+        if (!m_triggered && m_time >= (m_bowDraw ? Mathf.Max(m_triggerDelay, m_drawDurationMin) : m_triggerDelay) && !(m_bowDraw && m_character.AttackHeld()))
         {
             m_triggered = true;
             OnAttackTrigger();

@@ -280,6 +280,8 @@ public class Humanoid : Character
 
     public override bool InAttack() { return m_currentAttack != null; }
 
+    internal virtual bool AttackHeld() { return false; }
+
     public Attack GetCurrentAttack() { return m_currentAttack; }
 
     protected override void UpdateCharacter(float dt)

@@ -21,6 +21,7 @@ public class Player : Humanoid
     private GameObject m_hovering;
     private bool m_windowOpenLastFrame;
     private Character m_hoveringCreature;
+    private bool m_attackHold;
 
     static Player()
     {
@@ -205,6 +206,9 @@ public class Player : Humanoid
         bool run = input && ZInput.GetButton("Run");
         SetControls(move, attack, attackHold, secondary, secondaryHold, block, blockHold, jump, crouch, run, false, false);
         UpdateHover();
+        // Keys 1-8 use the item in that slot of the first inventory row (the hotbar).
+        for (int slot = 0; input && slot < 8; slot++)
+            if (Input.GetKeyDown(KeyCode.Alpha1 + slot) && m_inventory.GetItemAt(slot, 0) != null) UseItem(null, m_inventory.GetItemAt(slot, 0), false);
         if (input && ZInput.GetButtonDown("Use") && m_hovering != null)
         {
             bool alt = ZInput.GetButton("AltPlace");
@@ -235,6 +239,7 @@ public class Player : Humanoid
         world.y = 0f;
         SetMoveDir(world);
         SetRun(run);
+        m_attackHold = attackHold;
         if ((attack || attackHold) && !InAttack())
         {
             ItemDrop.ItemData weapon = GetCurrentWeapon();
@@ -288,6 +293,8 @@ public class Player : Humanoid
         Hoverable hoverable = m_hovering.GetComponentInParent<Hoverable>();
         return hoverable == null ? "" : hoverable.GetHoverText();
     }
+
+    internal override bool AttackHeld() { return m_attackHold; }
 
     protected override GameObject GetUseTarget() { return m_hovering; }
 

@@ -17,27 +17,18 @@ public static partial class GameContent
 
         Humanoid boar = Animal("Boar", "$enemy_boar", 10f, 0.8f, 0.5f, "boar_base_attack", false, "Raspberry", "Mushroom", "Blueberries", "Carrot");
         Drops(boar, "RawMeat", 1f, "LeatherScraps", 1f, "TrophyBoar", 0.1f);
-        boar.gameObject.AddComponent<Tameable>().m_fedDuration = 600f;
-        Humanoid piggy = Animal("Boar_piggy", "$enemy_boarpiggy", 5f, 0.4f, 0.25f, "boar_base_attack", true, "Raspberry", "Mushroom", "Blueberries", "Carrot");
-        piggy.gameObject.AddComponent<Tameable>().m_fedDuration = 600f;
-        Growup growup = piggy.gameObject.AddComponent<Growup>();
-        growup.m_growTime = 3000f;
-        growup.m_grownPrefab = boar.gameObject;
-        Procreation procreation = boar.gameObject.AddComponent<Procreation>();
-        procreation.m_offspring = piggy.gameObject;
-        procreation.m_maxCreatures = 10;
-        procreation.m_pregnancyChance = 0.5f;
-        procreation.m_pregnancyDuration = 60f;
-        procreation.m_requiredLovePoints = 4;
-
+        Livestock(boar, "Boar_piggy", "$enemy_boarpiggy", 5f);
         Humanoid deer = Animal("Deer", "$enemy_deer", 10f, 1.5f, 0.5f, "deer_base_attack", true, "Raspberry", "Blueberries");
         Drops(deer, "DeerMeat", 1f, "DeerHide", 1f, "TrophyDeer", 0.1f);
         Humanoid wolf = Animal("Wolf", "$enemy_wolf", 80f, 1f, 0.5f, "wolf_bite", false, "RawMeat", "DeerMeat", "WolfMeat", "LoxMeat");
         Drops(wolf, "WolfMeat", 1f, "TrophyWolf", 0.1f);
+        Livestock(wolf, "Wolf_cub", "$enemy_wolfcub", 20f);
         Humanoid lox = Animal("Lox", "$enemy_lox", 1000f, 3f, 1.5f, "lox_bite", true, "Cloudberry", "Blueberries", "Raspberry");
         Drops(lox, "LoxMeat", 1f, "TrophyLox", 0.1f);
+        Livestock(lox, "Lox_Calf", "$enemy_loxcalf", 100f);
         Humanoid hen = Animal("Hen", "$enemy_hen", 5f, 0.5f, 0.25f, "hen_peck", true, "CarrotSeeds", "TurnipSeeds");
         Drops(hen, "Feathers", 1f);
+        Livestock(hen, "Chicken", "$enemy_chicken", 2f);
         Humanoid troll = Creature("Troll", "$enemy_troll", Faction.ForestMonsters, 600f, 4.5f, 1.2f);
         troll.m_defaultItems = new[] { Get("troll_punch") };
         troll.GetComponent<MonsterAI>().m_minAttackInterval = 2f;
@@ -122,6 +113,29 @@ public static partial class GameContent
         ai.m_consumeItems = new List<ItemDrop>();
         foreach (string food in diet) ai.m_consumeItems.Add(Drop(food));
         return animal;
+    }
+
+    /// <summary>
+    /// A tameable adult that breeds young of half its size, with its diet and weapon; the young
+    /// grow up into the adult.
+    /// </summary>
+    private static void Livestock(Humanoid adult, string young, string token, float health)
+    {
+        adult.gameObject.AddComponent<Tameable>().m_fedDuration = 600f;
+        CapsuleCollider body = adult.GetComponent<CapsuleCollider>();
+        MonsterAI ai = adult.GetComponent<MonsterAI>();
+        Humanoid child = Animal(young, token, health, body.height / 2f, body.radius / 2f, adult.m_defaultItems[0].name, true);
+        child.GetComponent<MonsterAI>().m_consumeItems = ai.m_consumeItems;
+        child.gameObject.AddComponent<Tameable>().m_fedDuration = 600f;
+        Growup growup = child.gameObject.AddComponent<Growup>();
+        growup.m_growTime = 3000f;
+        growup.m_grownPrefab = adult.gameObject;
+        Procreation procreation = adult.gameObject.AddComponent<Procreation>();
+        procreation.m_offspring = child.gameObject;
+        procreation.m_maxCreatures = 10;
+        procreation.m_pregnancyChance = 0.5f;
+        procreation.m_pregnancyDuration = 60f;
+        procreation.m_requiredLovePoints = 4;
     }
 
     /// <summary>Death drops: pairs of item prefab name and chance, one of each.</summary>

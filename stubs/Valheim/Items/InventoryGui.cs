@@ -3,6 +3,7 @@
 // host's clicks and the mod's panels find it.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
@@ -22,6 +23,9 @@ public class InventoryGui : MonoBehaviour
     public TMP_Text m_containerName;
     public Button m_takeAllButton;
     public Button m_stackAllButton;
+    public RectTransform m_recipeListRoot;
+    public Button m_craftButton;
+    public TMP_Text m_recipeName;
     public float m_autoCloseDistance = 0f;
 
     private Container m_currentContainer;
@@ -31,6 +35,8 @@ public class InventoryGui : MonoBehaviour
     private int m_dragAmount = 1;
     private TMP_Text m_dragLabel;
     private int m_showFrame = -1;
+    private Recipe m_selectedRecipe;
+    private readonly List<Recipe> m_availableRecipes = new List<Recipe>();
 
     private void Awake()
     {
@@ -62,6 +68,13 @@ public class InventoryGui : MonoBehaviour
         m_takeAllButton.onClick.AddListener(OnTakeAll);
         m_stackAllButton = MakeButton(m_container, "StackAll", "Place stacks", new Vector2(110f, -180f));
         m_stackAllButton.onClick.AddListener(OnStackAll);
+
+        RectTransform crafting = Panel("Crafting", m_inventoryRoot, new Vector2(600f, 200f), new Vector2(-320f, 230f));
+        m_recipeListRoot = Panel("RecipeList", crafting, new Vector2(280f, 180f), new Vector2(-150f, 0f));
+        m_recipeName = Label(crafting, "RecipeName", "", new Vector2(150f, 40f), 18f);
+        m_recipeName.rectTransform.sizeDelta = new Vector2(280f, 100f);
+        m_craftButton = MakeButton(crafting, "Craft", "Craft", new Vector2(150f, -60f));
+        m_craftButton.onClick.AddListener(OnCraft);
 
         m_dragLabel = Label(m_inventoryRoot, "DragItem", "", new Vector2(0f, 320f), 20f);
         m_dragLabel.gameObject.SetActive(false);
@@ -185,11 +198,68 @@ public class InventoryGui : MonoBehaviour
         Inventory playerInventory = player.GetInventory();
         m_playerName.text = player.GetPlayerName();
         m_playerGrid.UpdateInventory(playerInventory, player, m_dragItem);
+        UpdateRecipeList(player);
         if (IsContainerOpen() && m_currentContainer.GetInventory() != null)
         {
             m_containerName.text = InventoryGrid.Localize(m_currentContainer.GetInventory().m_name);
             m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), null, m_dragItem);
         }
+    }
+
+    /// <summary>Recipes that need no crafting station and whose materials the player knows, one button each.</summary>
+    private void UpdateRecipeList(Player player)
+    {
+        List<Recipe> available = new List<Recipe>();
+        if (ObjectDB.instance != null)
+            foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+                if (recipe != null && recipe.m_enabled && recipe.m_item != null && recipe.m_craftingStation == null && Known(player, recipe)) available.Add(recipe);
+        if (!available.SequenceEqual(m_availableRecipes))
+        {
+            m_availableRecipes.Clear(); m_availableRecipes.AddRange(available);
+            foreach (Transform child in m_recipeListRoot) Destroy(child.gameObject);
+            for (int i = 0; i < available.Count; i++)
+            {
+                Recipe recipe = available[i];
+                Button button = MakeButton(m_recipeListRoot, recipe.m_item.name, InventoryGrid.DisplayName(recipe.m_item.m_itemData), new Vector2(0f, 70f - i * 45f));
+                button.onClick.AddListener(() => m_selectedRecipe = recipe);
+            }
+        }
+        if (!m_availableRecipes.Contains(m_selectedRecipe)) m_selectedRecipe = null;
+        m_recipeName.text = m_selectedRecipe == null ? "" : InventoryGrid.DisplayName(m_selectedRecipe.m_item.m_itemData) + " x" + m_selectedRecipe.m_amount + "\n" + Requirements(m_selectedRecipe);
+        m_craftButton.interactable = m_selectedRecipe != null && HaveRequirements(player, m_selectedRecipe);
+    }
+
+    private static bool Known(Player player, Recipe recipe)
+    {
+        foreach (Piece.Requirement requirement in recipe.m_resources)
+            if (requirement.m_resItem != null && !player.IsKnownMaterial(requirement.m_resItem.m_itemData.m_shared.m_name)) return false;
+        return true;
+    }
+
+    private static bool HaveRequirements(Player player, Recipe recipe)
+    {
+        foreach (Piece.Requirement requirement in recipe.m_resources)
+            if (requirement.m_resItem != null && player.GetInventory().CountItems(requirement.m_resItem.m_itemData.m_shared.m_name) < requirement.m_amount) return false;
+        return true;
+    }
+
+    private static string Requirements(Recipe recipe)
+    {
+        List<string> parts = new List<string>();
+        foreach (Piece.Requirement requirement in recipe.m_resources)
+            if (requirement.m_resItem != null) parts.Add(requirement.m_amount + " " + InventoryGrid.DisplayName(requirement.m_resItem.m_itemData));
+        return string.Join(", ", parts);
+    }
+
+    /// <summary>Crafts the selected recipe: takes its materials and adds its items to the player's inventory.</summary>
+    private void OnCraft()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null || m_selectedRecipe == null || !HaveRequirements(player, m_selectedRecipe)
+            || !player.GetInventory().CanAddItem(m_selectedRecipe.m_item.gameObject, m_selectedRecipe.m_amount)) return;
+        foreach (Piece.Requirement requirement in m_selectedRecipe.m_resources)
+            if (requirement.m_resItem != null) player.GetInventory().RemoveItem(requirement.m_resItem.m_itemData.m_shared.m_name, requirement.m_amount);
+        player.GetInventory().AddItem(m_selectedRecipe.m_item.gameObject, m_selectedRecipe.m_amount);
     }
 
     private void OnTakeAll()
