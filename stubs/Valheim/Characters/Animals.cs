@@ -83,6 +83,15 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
             Player.m_localPlayer.Message(MessageHud.MessageType.Center, m_character.GetHoverName() + " is now tame");
     }
 
+    public static void TameAllInArea(Vector3 point, float radius)
+    {
+        foreach (Character character in new List<Character>(Character.GetAllCharacters()))
+        {
+            Tameable tameable = character.GetComponent<Tameable>();
+            if (tameable != null && Vector3.Distance(character.transform.position, point) < radius) tameable.Tame();
+        }
+    }
+
     public string GetHoverText()
     {
         if (m_character == null) return "";

@@ -115,6 +115,7 @@ public class Console : Terminal
             foreach (string name in names) args.Context.AddString(name + " - " + commands[name].Description);
         });
         new ConsoleCommand("spawn", "[prefab] [amount]: places a prefab in front of you", Spawn, true);
+        new ConsoleCommand("tame", "tames all nearby creatures", args => { if (Player.m_localPlayer != null) Tameable.TameAllInArea(Player.m_localPlayer.transform.position, 20f); }, true);
     }
 
     /// <summary>Items come as drops (stacks up to their maximum); anything else as separate objects.</summary>
