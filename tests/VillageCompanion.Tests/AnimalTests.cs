@@ -60,7 +60,7 @@ namespace VillageCompanion.Tests {
     public void KeeperFeedsHungryTamedAnimalsWithFoodFromAChest() {
       var (game, sten) = Keeper();
       using (game) {
-        Assert.Contains("Hauling area assigned to 1 villagers.", game.Output);
+        Assert.Contains("mode=animal", game.Console("villager status"));
         Chest(game, "Raspberry", 3);
         game.Goto(new Vector3(0f, 37.65f, 6f));
         Character boar = Spawn("Boar", new Vector3(0f, 37.65f, 8f));
@@ -75,7 +75,6 @@ namespace VillageCompanion.Tests {
 
     [Fact]
     public void FedAdultsBreedAndTheirYoungGrowUpAsLivestock() {
-      GameObject adult = null;
       var (game, sten) = Keeper();
       using (game) {
         Procreation breeding = ZNetScene.instance.GetPrefab("Boar").GetComponent<Procreation>();
