@@ -1,5 +1,5 @@
-// Stand-in for the game Valheim's inventory window (InventoryGui) and its item grids
-// (InventoryGrid), written for this project. The window is built of UI objects so that the
+// Stand-in for the game Valheim's inventory window (InventoryGui), its item grids (InventoryGrid)
+// and its crafting panel, written for this project. The window is built of UI objects so that the
 // host's clicks and the mod's panels find it.
 using System;
 using System.Collections.Generic;
@@ -23,9 +23,6 @@ public class InventoryGui : MonoBehaviour
     public TMP_Text m_containerName;
     public Button m_takeAllButton;
     public Button m_stackAllButton;
-    public RectTransform m_recipeListRoot;
-    public Button m_craftButton;
-    public TMP_Text m_recipeName;
     public float m_autoCloseDistance = 0f;
 
     private Container m_currentContainer;
@@ -35,6 +32,9 @@ public class InventoryGui : MonoBehaviour
     private int m_dragAmount = 1;
     private TMP_Text m_dragLabel;
     private int m_showFrame = -1;
+    private RectTransform m_recipeListRoot;
+    private Button m_craftButton;
+    private TMP_Text m_recipeName;
     private Recipe m_selectedRecipe;
     private readonly List<Recipe> m_availableRecipes = new List<Recipe>();
 
