@@ -134,17 +134,15 @@ namespace VillageCompanion.Tests {
     }
 
     [Fact]
-    public void AProtectedAnimalIsNoVillagersEnemyAndRefusesAnotherOwner() {
+    public void GuardsLeaveTheSleeperAloneAndAnotherOwnerIsRefused() {
       var (game, boar) = Armed();
       using (game) {
+        Shoot(game, boar);
         game.Anchor(new Vector3(-4f, 37.65f, 0f));
         game.Console("villager spawn Sten");
-        Humanoid sten = Game.Villager("Sten").Human;
-        Assert.True(BaseAI.IsEnemy(sten, boar));
-        Shoot(game, boar);
-        Assert.False(BaseAI.IsEnemy(sten, boar));
-        var hit = new HitData(); hit.m_damage.m_slash = 5f; hit.SetAttacker(sten);
-        boar.Damage(hit);
+        game.Console("villager guard");
+        game.Wait(5f);
+        Assert.False(boar.IsDead());
         Assert.Equal(10f, boar.GetHealth());
         WorldHost.Join("Ulla");
         Player ulla = Player.GetAllPlayers().Find(p => p != Player.m_localPlayer);
