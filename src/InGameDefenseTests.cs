@@ -172,7 +172,7 @@ namespace VillageCompanion
             // Resets the trigger option to false and saves it before the test begins, so a crash
             // mid-test does not rerun it on the next start.
             Plugin.Instance.Config.Bind("Diagnostics", "RunDefenseTests", false,
-                "One-time wall archers versus troll test in VillagerCreative.").Value = false;
+                "One-time wall archers versus troll test in VillagerFlatTest.").Value = false;
             Plugin.Instance.Config.Save();
             yield return new WaitForSeconds(6f);
             try

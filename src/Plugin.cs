@@ -58,7 +58,7 @@ namespace VillageCompanion {
       new Terminal.ConsoleCommand("gathererhut", "capture [radius metres]: aim at hut to capture its build and nearby plants", (args) => { try { float captureRadius=8f; if(args.Args.Length>2 && !float.TryParse(args.Args[2],out captureRadius)) throw new ArgumentException("Use gathererhut capture 8"); if(args.Args.Length<2 || args.Args[1]!="capture") throw new ArgumentException("Use gathererhut capture 8"); GathererHut.Capture(captureRadius); } catch(Exception e){ Log("Gatherer hut: "+e.Message); } });
       bool devBuilderTests=Config.Bind("Diagnostics","RunDevBuilderTests",false,"One-time developer builder checks in VillagerFlatTest.").Value;
       if(devBuilderTests) gameObject.AddComponent<InGameDevBuilderTests>();
-      bool defenseTests=Config.Bind("Diagnostics","RunDefenseTests",false,"One-time wall archers versus troll test in VillagerCreative.").Value;
+      bool defenseTests=Config.Bind("Diagnostics","RunDefenseTests",false,"One-time wall archers versus troll test in VillagerFlatTest.").Value;
       if(defenseTests) gameObject.AddComponent<InGameDefenseTests>();
       bool animalTests=Config.Bind("Diagnostics","RunAnimalTests",false,"One-time animal keeper checks in VillagerCreative.").Value;
       if(animalTests) gameObject.AddComponent<InGameAnimalTests>();
