@@ -260,9 +260,9 @@ public sealed class InGameTests : MonoBehaviour
         Check(testVillager.GetComponent<VillagerClaim>().Claimant==Player.m_localPlayer.GetPlayerID() && testVillager.CanControl,"claim belongs to same saved character");
         Check(testVillager.Hauling && testVillager.GetComponent<VillagerHauler>().CargoCount()==3,"hauling job and cargo survived reload");
         var save=VillagerSaveCodec.Decode(testVillager.GetComponent<VillagerPersistence>().Capture());
-        // Phase 1 assigned a single area point with a brush radius of 4. Both values must come
-        // back unchanged.
-        Check(save.Area.Count==1 && save.BrushRadius==4f,"painted area survived reload");
+        // Phase 1 painted a single point with a brush radius of 4, which Assign turned into grid
+        // cells. A grid area comes back as its cells with a brush radius of -1.
+        Check(save.Area.Count>1 && save.BrushRadius==-1f,"painted area survived reload");
         var cargo=testVillager.Human.GetInventory().GetAllItems().Find(i=>ChestFilters.ItemKey(i)=="Wood");
         Check(cargo!=null && cargo.m_stack==3 && cargo.m_customData["vc_persistence_test"]=="retained","cargo quantity and custom item data survived reload");
         var bow=testVillager.Human.GetCurrentWeapon();
