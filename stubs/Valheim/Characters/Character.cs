@@ -77,7 +77,7 @@ public class Character : MonoBehaviour, Hoverable
         Vector3 position = transform.position;
         Vector3 step = m_moveDir; step.y = 0f;
         if (step.sqrMagnitude > 1f) step.Normalize();
-        if (step.sqrMagnitude > 0.000001f) position += step * GetMoveSpeed() * dt;
+        if (step.sqrMagnitude > 0.000001f && !Blocked(position, step * GetMoveSpeed() * dt)) position += step * GetMoveSpeed() * dt;
         bool followGround = m_body == null || m_body.useGravity;
         if (followGround)
         {
@@ -91,6 +91,14 @@ public class Character : MonoBehaviour, Hoverable
             if (m_body != null) m_body.position = position;
         }
         if (m_turnToLook) { transform.rotation = m_lookYaw; m_turnToLook = false; }
+    }
+
+    /// <summary>A door just ahead stops the walker (a closed one's leaf stands in the doorway; other pieces are walked through).</summary>
+    private bool Blocked(Vector3 from, Vector3 move)
+    {
+        foreach (RaycastHit hit in Physics.RaycastAll(from + Vector3.up * 0.5f, move, move.magnitude + GetRadius(), LayerMask.GetMask("piece"), QueryTriggerInteraction.Ignore))
+            if (hit.collider.GetComponentInParent<Door>() != null) return true;
+        return false;
     }
 
     private float GetMoveSpeed()
