@@ -200,11 +200,11 @@ namespace VillageCompanion
             float end = Time.time + 40f;
             while (Time.time < end && !Inside()) yield return new WaitForSeconds(1f);
             Check(Inside(), "follow entered open doorway; local=" + (npc.transform.position - origin));
-            MovePlayer(P(0f, -8f), P(0f, 0f)); // leader exits; NPC must come out too
+            MovePlayer(P(0f, -9f), P(0f, 0f)); // leader exits; NPC must come out too
             end = Time.time + 40f;
             while (Time.time < end && LocalZ() > -5.5f) yield return new WaitForSeconds(1f);
-            // -5.5 is beyond the outside stair, so passing this check means the NPC left the
-            // doorway, not just stood in it.
+            // A follower stops 3 m short of its leader, here at -6. -5.5 is beyond the outside
+            // stair, so passing this check means the NPC left the doorway, not just stood in it.
             Check(LocalZ() < -5.5f, "follow exited open doorway; localZ=" + LocalZ());
 
             // With the door entirely closed the same follow must stop outside.
@@ -223,7 +223,7 @@ namespace VillageCompanion
             end = Time.time + 40f;
             while (Time.time < end && !Inside()) yield return new WaitForSeconds(1f);
             Check(Inside(), "follow resumed after door opened; local=" + (npc.transform.position - origin));
-            MovePlayer(P(0f, -8f), P(0f, 0f));
+            MovePlayer(P(0f, -9f), P(0f, 0f));
             end = Time.time + 40f;
             while (Time.time < end && LocalZ() > -5.5f) yield return new WaitForSeconds(1f);
             Check(LocalZ() < -5.5f, "worker returned outside before hauling");
