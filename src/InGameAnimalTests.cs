@@ -226,6 +226,7 @@ namespace VillageCompanion
                 Check(baby != null && baby.IsTamed(), "native birth produces tame baby");
                 fixtures.Add(baby.gameObject);
                 baby.GetComponent<ZNetView>().GetZDO().Set("vc_animalTestRun", run);
+                baby.GetComponent<MonsterAI>().m_randomMoveRange = 0f;
                 // Arguments passed straight to the harvest rule; here it must reject the slaughter
                 // of a baby.
                 Check(!AnimalKeeperRules.Harvest(true, true, true, false, 3, 2), "baby excluded from slaughter");
