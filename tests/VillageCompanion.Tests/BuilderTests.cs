@@ -16,15 +16,6 @@ namespace VillageCompanion.Tests {
       File.WriteAllText(Path.Combine(dir, "local.valheim.villagecompanion.cfg"), "[Diagnostics]\n" + lines);
     };
 
-    /// <summary>Quits the world and starts it again from the same data folder.</summary>
-    static void Restart(Game game, string world) {
-      WorldHost.Quit();
-      Engine.Reset();
-      Chainloader.Start(typeof(Plugin).Assembly.Location);
-      WorldHost.Start(world, game.Data);
-      game.Wait(1f);
-    }
-
     static bool CatalogOpen(Game game) => game.Screen().Contains("GUI Box: Developer Builder catalog — F8 to close");
 
     [Fact]
@@ -92,7 +83,7 @@ namespace VillageCompanion.Tests {
       Assert.Equal("Build: VC_Dev_woodwall is not a piece of the build tool.", game.Build("VC_Dev_woodwall", new Vector3(0f, 37.65f, 12f)));
       Assert.Equal("Build: missing requirements for woodwall (2 Wood).", game.Build("woodwall", new Vector3(0f, 37.65f, 12f)));
 
-      Restart(game, "Meadows");
+      game.Restart();
       foreach (string piece in pieces)
         Assert.Single(Object.FindObjectsByType<Piece>(FindObjectsSortMode.None), p => p.name.StartsWith(piece));
     }
@@ -146,7 +137,7 @@ namespace VillageCompanion.Tests {
       Assert.Contains("CREATIVE BASE ERROR System.Exception: No clear 6x8 metre footprint within 18 metres", game.Output);
       Assert.Contains("BuildCreativeBase = true", File.ReadAllText(Config));
 
-      Restart(game, "VillagerCreative");
+      game.Restart();
       game.Wait(3f);
       Assert.Contains("CREATIVE BASE READY pieces=55 centre=(0.00, 37.80, 10.00)", game.Output);
       Assert.Contains("BuildCreativeBase = false", File.ReadAllText(Config));

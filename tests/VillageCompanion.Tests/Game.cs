@@ -14,8 +14,10 @@ namespace VillageCompanion.Tests {
     public readonly string Data = Path.Combine(Path.GetTempPath(), "vc-tests", Guid.NewGuid().ToString("N"));
     readonly StringWriter output = new StringWriter();
     readonly TextWriter original = System.Console.Out;
+    readonly string world;
 
     public Game(string world = "Meadows", Action<string> beforeLoad = null) {
+      this.world = world;
       Engine.Reset();
       Directory.CreateDirectory(Data);
       System.Console.SetOut(output);
@@ -65,6 +67,30 @@ namespace VillageCompanion.Tests {
       Assert.StartsWith("Built", Build("VC_SummonAnchor", at));
       Wait(0.1f);
       return UnityEngine.Object.FindObjectsByType<SummonAnchor>(FindObjectsSortMode.None)[0];
+    }
+
+    /// <summary>Quits (the world is saved) and starts the same world again from the same data folder.</summary>
+    public void Restart(Action loaded = null) {
+      WorldHost.Quit();
+      Engine.Reset();
+      Paths.SetGameRoot(Data);
+      Chainloader.Start(typeof(Plugin).Assembly.Location);
+      WorldHost.Start(world, Data);
+      loaded?.Invoke();
+      Wait(1f);
+    }
+
+    /// <summary>Spawns a villager in front of the player, claims it and picks its class in its inventory window.</summary>
+    public Villager Classed(string name, string className) {
+      Console("villager spawn " + name);
+      Console("villager follow");
+      Villager villager = Villager(name);
+      Wait(1f);
+      Aim(villager.transform.position + Vector3.up);
+      Press(KeyCode.E);
+      Assert.True(Click(className));
+      Press(KeyCode.Escape);
+      return villager;
     }
 
     public static Villager Villager(string name) =>

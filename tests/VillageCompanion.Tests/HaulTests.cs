@@ -14,24 +14,12 @@ namespace VillageCompanion.Tests {
       var game = new Game();
       game.Anchor(AnchorSpot);
       game.Aim(new Vector3(0f, 38f, 6f));
-      game.Console("villager spawn Sten");
-      game.Console("villager follow");
-      Villager sten = Game.Villager("Sten");
-      game.Wait(1f);
-      game.Aim(sten.transform.position + Vector3.up);
-      game.Press(KeyCode.E);
-      Assert.True(game.Click(className));
-      game.Press(KeyCode.Escape);
-      return (game, sten);
+      return (game, game.Classed("Sten", className));
     }
 
     /// <summary>Class orders for the villager, the work button, then the cells painted by dragging; returns what E prints.</summary>
     internal static string Order(Game game, Villager villager, string work, params Vector3[] cells) {
-      game.Press(KeyCode.Period);
-      game.Click("Class orders");
-      game.Aim(villager.transform.position + Vector3.up);
-      game.Press(KeyCode.Mouse0);
-      game.Press(KeyCode.E);
+      MenuTests.Order(game, "Class orders", villager);
       Assert.True(game.Click(work));
       if (cells.Length > 0) game.Aim(cells[0]);
       Input.Hold(KeyCode.Mouse0);

@@ -15,7 +15,7 @@ namespace VillageCompanion.Tests {
       var workers = new Villager[haulers.Length];
       for (int i = 0; i < haulers.Length; i++) {
         game.Goto(new Vector3(6f * i, 37.65f, 0f));
-        workers[i] = MineTests.Classed(game, haulers[i], "Hauler");
+        workers[i] = game.Classed(haulers[i], "Hauler");
       }
       game.Goto(HutSpot - new Vector3(0f, 0f, 3f));
       return (game, Object.FindFirstObjectByType<GathererHutJob>(), workers);

@@ -21,31 +21,16 @@ namespace VillageCompanion.Tests {
       return Object.FindObjectsByType<VillagerMine>(FindObjectsSortMode.None)[0];
     }
 
-    /// <summary>Spawns a villager beside the player and sets its class in the inventory's class panel.</summary>
-    internal static Villager Classed(Game game, string name, string label) {
-      game.Console("villager spawn " + name);
-      game.Console("villager follow");
-      Villager villager = Game.Villager(name);
-      game.Aim(villager.transform.position + Vector3.up);
-      game.Press(KeyCode.E);
-      Assert.True(game.Click(label));
-      game.Press(KeyCode.Escape);
-      return villager;
-    }
-
     /// <summary>Command menu: Class orders, click each villager, E, then the class's work button.</summary>
     internal static void Order(Game game, string work, params Villager[] group) {
-      game.Press(KeyCode.Period);
-      Assert.True(game.Click("Class orders"));
-      foreach (Villager villager in group) { game.Aim(villager.transform.position + Vector3.up); game.Press(KeyCode.Mouse0); }
-      game.Press(KeyCode.E);
+      MenuTests.Order(game, "Class orders", group);
       Assert.True(game.Click(work));
     }
 
     /// <summary>A mine with Sten, a Miner with a pickaxe, assigned from the menu and gone inside.</summary>
     static (VillagerMine, Villager) Mining(Game game) {
       VillagerMine mine = Mine(game);
-      Villager sten = Classed(game, "Sten", "Miner");
+      Villager sten = game.Classed("Sten", "Miner");
       game.Console("villager give PickaxeAntler");
       Order(game, "Mine ore", sten);
       AssignAt(game, mine.transform.position);
@@ -100,7 +85,7 @@ namespace VillageCompanion.Tests {
     public void MinersWorkInsideRestByTheirExitAndProduceOreByDay() {
       using var game = Fast();
       VillagerMine mine = Mine(game);
-      Villager sten = Classed(game, "Sten", "Miner");
+      Villager sten = game.Classed("Sten", "Miner");
       Order(game, "Mine ore", sten);
       Assert.Contains("Every selected villager needs a pickaxe in their inventory and must belong to you.", AssignAt(game, mine.transform.position));
       game.Console("villager give PickaxeAntler");
@@ -139,7 +124,7 @@ namespace VillageCompanion.Tests {
       var miners = new Villager[4];
       for (int i = 0; i < 4; i++) {
         game.Goto(new Vector3(8f * i - 12f, 37.65f, 0f));
-        miners[i] = Classed(game, "M" + i, "Miner");
+        miners[i] = game.Classed("M" + i, "Miner");
         game.Console("villager give PickaxeAntler");
       }
       game.Goto(Vector3.zero + Vector3.up * 37.65f); game.Wait(4f);
@@ -186,7 +171,7 @@ namespace VillageCompanion.Tests {
       game.Item("player", "CopperOre"); Engine.Drop("Filter0"); game.Press(KeyCode.Escape);
       mine.Storage.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("CopperOre"), 2);
       game.Goto(Vector3.up * 37.65f);
-      Villager leif = Classed(game, "Leif", "Hauler");
+      Villager leif = game.Classed("Leif", "Hauler");
       Order(game, "Haul items", leif);
       game.Goto(new Vector3(0f, 37.65f, 14.9f));
       foreach (float x in new[] { 1.5f, -1.5f }) { game.Aim(new Vector3(x, 37.65f, 13.8f)); game.Press(KeyCode.Mouse0); }
@@ -205,7 +190,7 @@ namespace VillageCompanion.Tests {
       game.Pickup("Wood", 20); game.Pickup("Stone", 10); game.Pickup("CopperOre", 1);
       Vector3 ledge = MineSpot + Vector3.up * 5f;
       Assert.StartsWith("Built", game.Build("VC_VillagerMine", ledge));
-      Villager sten = Classed(game, "Sten", "Miner");
+      Villager sten = game.Classed("Sten", "Miner");
       game.Console("villager give PickaxeAntler");
       Order(game, "Mine ore", sten);
       Assert.Contains("Mining assigned", AssignAt(game, ledge));

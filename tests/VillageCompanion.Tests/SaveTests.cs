@@ -11,17 +11,6 @@ namespace VillageCompanion.Tests {
   public class SaveTests {
     static readonly Vector3 AnchorSpot = new Vector3(0f, 37.65f, -3f);
 
-    /// <summary>Quits (the world is saved) and starts the same world again from the game's data folder.</summary>
-    internal static void Restart(Game game, Action loaded = null) {
-      WorldHost.Quit();
-      Engine.Reset();
-      Paths.SetGameRoot(game.Data);
-      Chainloader.Start(typeof(Plugin).Assembly.Location);
-      WorldHost.Start("Meadows", game.Data);
-      loaded?.Invoke();
-      game.Wait(1f);
-    }
-
     static ItemDrop.ItemData Item(Villager villager, string prefab) =>
       villager.Human.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab.name == prefab);
 
@@ -37,7 +26,7 @@ namespace VillageCompanion.Tests {
       game.Console("villager carry");
       game.Wait(0.5f);
       int before = game.Output.Length;
-      Restart(game);
+      game.Restart();
       string restored = game.Output.Substring(before);
       Assert.Equal(1, restored.Split("Villager restored: name=Ulf").Length - 1);
       Villager ulf = Game.Villager("Ulf"), sten = Game.Villager("Sten");
@@ -60,7 +49,7 @@ namespace VillageCompanion.Tests {
       game.Console("villager spawn Ulf");
       game.Console("villager guard");
       const string corrupted = "AgAAAA==";
-      Restart(game, () => ZDOMan.instance.GetAllZDOs().Single(z => z.GetString("vc_name", "") == "Ulf").Set(VillagerPersistence.SnapshotKey, corrupted));
+      game.Restart(() => ZDOMan.instance.GetAllZDOs().Single(z => z.GetString("vc_name", "") == "Ulf").Set(VillagerPersistence.SnapshotKey, corrupted));
       Assert.Contains("Villager restore failed; saved snapshot preserved: System.IO.InvalidDataException: Unsupported villager save version.", game.Output);
       Villager ulf = Game.Villager("Ulf");
       Assert.False(ulf.CanControl);

@@ -13,15 +13,7 @@ namespace VillageCompanion.Tests {
     /// <summary>Spawns a villager in front of the player at a spot, claims it and picks its class in the panel.</summary>
     internal static Villager Hire(Game game, string name, string role, Vector3 at) {
       game.Goto(at);
-      game.Console("villager spawn " + name);
-      game.Console("villager follow");
-      Villager villager = Game.Villager(name);
-      game.Wait(1f);
-      game.Aim(villager.transform.position + Vector3.up);
-      game.Press(KeyCode.E);
-      Assert.True(game.Click(role));
-      game.Press(KeyCode.Escape);
-      return villager;
+      return game.Classed(name, role);
     }
 
     static (Game, Villager) Settled() {

@@ -59,11 +59,11 @@ namespace VillageCompanion.Tests {
       game.Wait(0.1f);
       string file = Path.Combine(Paths.ConfigPath, "VillageCompanionTribes", ZNet.instance.GetWorldUID() + ".json");
       Assert.Contains("\"name\": \"Wolves\"", File.ReadAllText(file));
-      SaveTests.Restart(game);
+      game.Restart();
       Assert.Equal("Wolves", Tribes.Of(Player.m_localPlayer.GetPlayerID()).name);
       const string broken = "{\"tribes\":[{\"id\":\"\"}]}";
       File.WriteAllText(file, broken);
-      SaveTests.Restart(game);
+      game.Restart();
       Assert.Equal("Tribe save could not be loaded; sharing disabled.", Tribes.Feedback);
       Assert.Null(Tribes.Of(Player.m_localPlayer.GetPlayerID()));
       Tribes.Send("create", "Ravens");
