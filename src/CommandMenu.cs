@@ -460,6 +460,7 @@ namespace VillageCompanion {
                     if (!hasGround) {
                         points.Clear();
                         SetHint("Release over valid ground to confirm. Try again.");
+                        VillagerInventory.Notice("Release over valid ground to confirm. Try again.");
                         return;
                     }
                     // A route shorter than 1.5 m counts as a click and becomes one guard spot at

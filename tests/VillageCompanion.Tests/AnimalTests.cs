@@ -97,6 +97,7 @@ namespace VillageCompanion.Tests {
       var (game, sten) = Keeper();
       using (game) {
         ZNetScene.instance.GetPrefab("Boar_piggy").GetComponent<Growup>().m_growTime = 1f;
+        foreach (string prefab in new[] { "Boar", "Boar_piggy" }) ZNetScene.instance.GetPrefab(prefab).GetComponent<MonsterAI>().m_randomMoveRange = 0f;
         Chest(game, null, 0);
         game.Goto(new Vector3(0f, 37.65f, 6f));
         Spawn("Boar", new Vector3(-2f, 37.65f, 8f)); Spawn("Boar", new Vector3(2f, 37.65f, 8f)); Spawn("Boar_piggy", new Vector3(0f, 37.65f, 10f));

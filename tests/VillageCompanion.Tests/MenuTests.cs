@@ -201,6 +201,12 @@ namespace VillageCompanion.Tests {
         game.Click("Defend");
         game.Aim(new Vector3(-4f, 37.65f, 6f));
         Input.Hold(KeyCode.Mouse0);
+        game.Aim(new Vector3(3f, 37.65f, 75f));
+        Input.Release(KeyCode.Mouse0);
+        game.Wait(0.1f);
+        Assert.Contains("Release over valid ground to confirm. Try again.", game.Screen());
+        game.Aim(new Vector3(-4f, 37.65f, 6f));
+        Input.Hold(KeyCode.Mouse0);
         game.Aim(new Vector3(0f, 37.65f, 6f));
         game.Aim(new Vector3(4f, 37.65f, 6f));
         Input.Release(KeyCode.Mouse0);
