@@ -116,7 +116,6 @@ namespace VillageCompanion.Tests {
     public void WithoutAMatchingChestHaulersWait() {
       var (game, sten, named) = StoneHauler(10);
       using (game) {
-        game.Goto(new Vector3(-4f, 37.65f, -2f));
         Order(game, sten, "Haul items", Cells);
         SpawnInCells(game, "spawn Wood 2");
         game.Wait(3f);

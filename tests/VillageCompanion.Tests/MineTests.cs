@@ -120,6 +120,7 @@ namespace VillageCompanion.Tests {
     [Fact]
     public void MenuRefusesFarMinesOtherPlayersVillagersAndAFourthMiner() {
       using var game = new Game();
+      Plugin.Instance.GuardRadius.Value = 1f;
       VillagerMine mine = Mine(game);
       var miners = new Villager[4];
       for (int i = 0; i < 4; i++) {
@@ -131,7 +132,6 @@ namespace VillageCompanion.Tests {
       Order(game, "Mine ore", miners);
       Assert.Contains("A mine can hold only three assigned miners. Select a smaller group.", AssignAt(game, mine.transform.position));
       game.Press(KeyCode.Escape);
-      game.Goto(new Vector3(-12f, 37.65f, -2f));
       Order(game, "Mine ore", miners[0]);
       miners[0].View.GetZDO().Set("vc_claimant", 42L);
       Assert.Contains("Menu result=A selected villager is unavailable. Select the group again.", game.Do(() => { }, 0.1f));

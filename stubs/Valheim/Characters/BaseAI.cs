@@ -28,7 +28,7 @@ public class BaseAI : MonoBehaviour
     private Vector3 m_randomMoveTarget;
     private bool m_haveRandomMoveTarget;
     private float m_randomMoveUpdateTimer;
-    private bool m_randomMoveStarted;
+    private float m_randomMoveStartTime;
     private bool m_alerted;
 
     protected virtual void Awake()
@@ -36,7 +36,7 @@ public class BaseAI : MonoBehaviour
         m_character = GetComponent<Character>();
         m_nview = GetComponent<ZNetView>();
         m_path = new List<Vector3>();
-        m_randomMoveUpdateTimer = m_randomMoveInterval;
+        m_randomMoveStartTime = Time.time + m_randomMoveInterval;
         if (m_nview == null || !m_nview.IsValid()) return;
         ZDO zdo = m_nview.GetZDO();
         m_alerted = zdo.GetBool("alert", false);
@@ -147,9 +147,8 @@ public class BaseAI : MonoBehaviour
     /// a creature that has just appeared stands until its first interval has passed.</summary>
     private void RandomMovementArroundPoint(float dt, Vector3 point, float distance, bool run)
     {
+        if (Time.time < m_randomMoveStartTime) { StopMoving(); return; }
         m_randomMoveUpdateTimer -= dt;
-        if (!m_randomMoveStarted && m_randomMoveUpdateTimer > 0f) { StopMoving(); return; }
-        m_randomMoveStarted = true;
         Vector3 fromCenter = m_randomMoveTarget - point; fromCenter.y = 0f;
         if (!m_haveRandomMoveTarget || m_randomMoveUpdateTimer <= 0f || fromCenter.magnitude > distance + 0.01f)
         {
