@@ -204,7 +204,7 @@ namespace VillageCompanion.Tests {
         game.Aim(new Vector3(3f, 37.65f, 75f));
         Input.Release(KeyCode.Mouse0);
         game.Wait(0.1f);
-        Assert.Contains("Release over valid ground to confirm. Try again.", game.Screen());
+        Assert.Contains("Center: Release over valid ground to confirm. Try again.", game.Screen());
         game.Aim(new Vector3(-4f, 37.65f, 6f));
         Input.Hold(KeyCode.Mouse0);
         game.Aim(new Vector3(0f, 37.65f, 6f));
