@@ -83,13 +83,14 @@ namespace VillageCompanion {
     void Update() {
       string previewPath = DefenderIconPreviewPath.Value;
       // The export waits until ObjectDB has the ShieldWood prefab, which the icon presumably
-      // depends on. The path is cleared only after a successful write, so a failed icon build is
-      // retried every frame.
+      // depends on. A failed icon build is retried every frame; a failed write is logged and the
+      // path cleared, so the rest of Update still runs.
       if (previewPath != "" && ObjectDB.instance != null && ObjectDB.instance.GetItemPrefab("ShieldWood") != null) {
         var preview = VillagerClasses.DefenderIcon();
         if (preview != null) {
-          System.IO.File.WriteAllBytes(previewPath, preview.texture.EncodeToPNG());
-          DefenderIconPreviewPath.Value = ""; Config.Save(); Log("Defender shield/spear icon exported: " + previewPath);
+          try { System.IO.File.WriteAllBytes(previewPath, preview.texture.EncodeToPNG()); Log("Defender shield/spear icon exported: " + previewPath); }
+          catch (Exception e) { Logger.LogError("Defender icon export failed: " + e.Message); }
+          DefenderIconPreviewPath.Value = ""; Config.Save();
         }
       }
       // Clearing registeredScene when the scene goes away forces a fresh registration on the next

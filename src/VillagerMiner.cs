@@ -191,10 +191,10 @@ namespace VillageCompanion
             bool inside = Data.GetBool("vc_mineInside", false);
             if (resting)
             {
-                // Coming out for rest also resets the stuck timer, so walking back in afterwards
-                // is not judged against time spent inside.
+                // Coming out for rest also resets the stuck timer, and resting keeps it fresh, so
+                // walking back in afterwards is not judged against time spent inside or resting.
                 if (inside) { Data.Set("vc_mineInside", false); SetHidden(false); Teleport(current.Exit(slot)); villager.SaveNow(); noProgressSince = Time.time; lastProgress = transform.position; }
-                Status = "Resting outside";
+                Status = "Resting outside"; noProgressSince = Time.time;
                 MethodInfo method = AccessTools.Method(typeof(BaseAI), "RandomMovementArroundPoint", new[] { typeof(float), typeof(Vector3), typeof(float), typeof(bool) });
                 method.Invoke(ai, new object[] { Time.deltaTime, current.Exit(slot), 1.5f, false });
                 return;

@@ -180,6 +180,17 @@ namespace VillageCompanion.Tests {
     }
 
     [Fact]
+    public void AnUnwritableDefenderIconPathLeavesRuinSpawningRunning() {
+      using var game = new Game(beforeLoad: dir => {
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "local.valheim.villagecompanion.cfg"), "[Diagnostics]\nDefenderIconPreviewPath = " + Path.Combine(dir, "missing", "icon.png") +
+          "\n[NaturalSpawning]\nEnabled = true\nInterval = 10\nChance = 100\nNearbyLimit = 1\n");
+      });
+      game.Wait(21f);
+      Assert.Contains("Spawn source=ruin:WoodHouse2", game.Output);
+    }
+
+    [Fact]
     public void ReplacementRulesMatchWeaponsAndEachArmourKind() {
       ItemDrop.ItemData Make(ItemDrop.ItemData.ItemType type, bool equipped) => new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_itemType = type }, m_equipped = equipped };
       var club = Make(ItemDrop.ItemData.ItemType.OneHandedWeapon, false);

@@ -203,6 +203,22 @@ namespace VillageCompanion.Tests {
     }
 
     [Fact]
+    public void MinerWhoRestsOverAMinuteByItsExitWalksBackIn() {
+      using var game = new Game(beforeLoad: dir => {
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "local.valheim.villagecompanion.cfg"), "[Mining]\nWorkSeconds = 30\nRestSeconds = 70\n");
+      });
+      (VillagerMine mine, Villager sten) = Mining(game);
+      double restEnds = sten.View.GetZDO().GetLong("vc_mineShift") / 1000.0 + 100.0;
+      game.Wait((float)(restEnds - ZNet.instance.GetTimeSeconds()) - 0.1f);
+      Assert.Equal("Resting outside", sten.GetComponent<VillagerMiner>().Status);
+      sten.transform.position = mine.Exit(0);
+      string back = game.Do(() => { }, 8f);
+      Assert.DoesNotContain("Miner released", back);
+      Assert.Contains("Miner appearance: Sten inside=True", back);
+    }
+
+    [Fact]
     public void MineRulesSlotsRestCycleAdvanceAndOreRanks() {
       Assert.Equal(new[] { true, true, false, false, false, false },
         new[] { (0, 3), (2, 1), (2, 2), (3, 1), (0, 0), (-1, 1) }.Select(p => MineRules.CanReserve(p.Item1, p.Item2)));
