@@ -223,9 +223,8 @@ namespace VillageCompanion
                     if (!before.Contains(created) && created.GetComponent<Growup>() != null &&
                         Vector3.Distance(created.transform.position, origin) < 8f)
                     { baby = created; break; }
+                if (baby != null) { fixtures.Add(baby.gameObject); baby.GetComponent<ZNetView>().GetZDO().Set("vc_animalTestRun", run); }
                 Check(baby != null && baby.IsTamed(), "native birth produces tame baby");
-                fixtures.Add(baby.gameObject);
-                baby.GetComponent<ZNetView>().GetZDO().Set("vc_animalTestRun", run);
                 baby.GetComponent<MonsterAI>().m_randomMoveRange = 0f;
                 // Arguments passed straight to the harvest rule; here it must reject the slaughter
                 // of a baby.
@@ -250,9 +249,8 @@ namespace VillageCompanion
                     { adult = created; break; }
                 // The vc_livestockBorn flag on the new adult marks it as offspring, which is what
                 // separates it from the protected founders.
+                if (adult != null) { fixtures.Add(adult.gameObject); adult.GetComponent<ZNetView>().GetZDO().Set("vc_animalTestRun", run); }
                 Check(adult != null && adult.GetComponent<ZNetView>().GetZDO().GetBool("vc_livestockBorn"), "grown baby retains offspring identity");
-                fixtures.Add(adult.gameObject);
-                adult.GetComponent<ZNetView>().GetZDO().Set("vc_animalTestRun", run);
                 adult.GetComponent<MonsterAI>().m_randomMoveRange = 0f;
             }
             catch (Exception e) { Fail(e); yield break; }

@@ -440,13 +440,14 @@ namespace VillageCompanion
         }
 
         /// <summary>
-        /// Error path: destroys every fixture, including guards, and restores god mode, plus player
-        /// position once the player has been moved.
+        /// Error path: destroys every fixture, including guards, and restores god mode and the time
+        /// of day, plus player position once the player has been moved.
         /// </summary>
         void Cleanup()
         {
             foreach (GameObject go in fixtures) if (go != null && ZNetScene.instance != null) ZNetScene.instance.Destroy(go);
             if (Player.m_localPlayer != null) { if (moved) PlayerAt(playerPosition); Player.m_localPlayer.SetGodMode(originalGod); }
+            if (EnvMan.instance != null) { EnvMan.instance.m_debugTimeOfDay = originalDebugTimeOfDay; EnvMan.instance.m_debugTime = originalDebugTime; }
         }
     }
 }

@@ -125,22 +125,22 @@ namespace VillageCompanion
             }
             catch (System.Exception e) { Fail(e); yield break; }
             deadline = Time.time + 40f;
-            while (Time.time < deadline && Distance(worker.transform.position, route[route.Count - 1]) > 1f) yield return null;
+            while (Time.time < deadline && worker != null && Distance(worker.transform.position, route[route.Count - 1]) > 1f) yield return null;
             try { Check(Distance(worker.transform.position, route[route.Count - 1]) <= 1f, "bow patrol reached far endpoint"); }
             catch (System.Exception e) { Fail(e); yield break; }
             deadline = Time.time + 40f;
-            while (Time.time < deadline && Distance(worker.transform.position, route[0]) > 1f) yield return null;
+            while (Time.time < deadline && worker != null && Distance(worker.transform.position, route[0]) > 1f) yield return null;
             // A one-point route turns the patrol into a fixed guard post at the far end.
             try { Check(Distance(worker.transform.position, route[0]) <= 1f, "bow patrol reversed and returned"); worker.SetDefense(new List<Vector3> { route[route.Count - 1] }); }
             catch (System.Exception e) { Fail(e); yield break; }
             deadline = Time.time + 40f;
-            while (Time.time < deadline && Distance(worker.transform.position, route[route.Count - 1]) > 1f) yield return null;
+            while (Time.time < deadline && worker != null && Distance(worker.transform.position, route[route.Count - 1]) > 1f) yield return null;
             try { Check(Distance(worker.transform.position, route[route.Count - 1]) <= 1f, "bow guard walks to stationary assignment"); }
             catch (System.Exception e) { Fail(e); yield break; }
             yield return new WaitForSeconds(2f);
             // Sampled after a two-second settle; the guard must then drift less than 0.3 m in the
             // next three seconds.
-            Vector3 standSpot = worker.transform.position;
+            Vector3 standSpot = worker != null ? worker.transform.position : Vector3.zero;
             yield return new WaitForSeconds(3f);
             var boarHealth = new Dictionary<Character,float>();
             try

@@ -136,7 +136,7 @@ public sealed class InGameTests : MonoBehaviour
             Check(!VillagerBowDefense.Hostile(testVillager.Human,Player.m_localPlayer),"bow targeting excludes player");
             Plugin.Instance.Log("IN-GAME TEST COMPLETE; observing live NPC for ten seconds.");
         }
-        catch(System.Exception e){Plugin.Instance.Log("IN-GAME TEST ERROR "+e);}
+        catch(System.Exception e){Plugin.Instance.Log("IN-GAME TEST ERROR "+e);Cleanup();yield break;}
         yield return new WaitForSeconds(2f);
         try
         {

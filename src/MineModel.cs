@@ -93,7 +93,10 @@ namespace VillageCompanion
       source.m_prefab.Load();
       var prefab = source.m_prefab.Asset;
       if (prefab == null)
+      {
+        source.m_prefab.Release();
         throw new System.Exception("Native burial chamber failed to load.");
+      }
       var root = new GameObject("VC_MineModel");
       root.transform.SetParent(mine.transform, false);
       var materials = new Dictionary<Material, Material>();
@@ -115,7 +118,10 @@ namespace VillageCompanion
         break;
       }
       if (!foundDoor)
+      {
+        source.m_prefab.Release();
         throw new System.Exception("Native burial-chamber doorway unavailable.");
+      }
       var bounds = new Bounds();
       var any = false;
       var copied = 0;
@@ -208,6 +214,8 @@ namespace VillageCompanion
         collider.sharedMesh = mesh;
         copied++;
       }
+      // Every mesh, material and texture kept was copied, so the location prefab is released.
+      source.m_prefab.Release();
       if (!any || copied == 0)
         throw new System.Exception("Burial chamber has no static exterior meshes.");
       // foundDoor is always true at this point, so the outward direction of the teleport is always
@@ -221,8 +229,8 @@ namespace VillageCompanion
       // Rotates the model so that Outward becomes +Z, then moves the doorway onto the mine's
       // origin.
       root.transform.localPosition = rotation * -spoke;
-      // Depth is measured along Z before the rotation above is applied.
-      Depth = bounds.size.z;
+      // Depth is the model's extent along the outward direction, before Outward is reset below.
+      Depth = Mathf.Abs(Outward.x) * bounds.size.x + Mathf.Abs(Outward.z) * bounds.size.z;
       // After the rotation the entrance faces +Z in the mine's space, so Outward is reset to
       // match.
       Outward = Vector3.forward;
