@@ -7,10 +7,10 @@ namespace VillageCompanion.Tests {
   public class MineTests {
     static readonly Vector3 MineSpot = new Vector3(0f, 37.65f, 12f);
 
-    /// <summary>A world with the Mining settings at their minimums (60 s ore, 30 s work, 10 s rest).</summary>
-    static Game Fast() => new Game(beforeLoad: dir => {
+    /// <summary>A world with the Mining settings at their minimums (60 s ore, 30 s work, 10 s rest), or with a longer rest.</summary>
+    static Game Fast(int rest = 10) => new Game(beforeLoad: dir => {
       Directory.CreateDirectory(dir);
-      File.WriteAllText(Path.Combine(dir, "local.valheim.villagecompanion.cfg"), "[Mining]\nCopperOreSeconds = 60\nWorkSeconds = 30\nRestSeconds = 10\n");
+      File.WriteAllText(Path.Combine(dir, "local.valheim.villagecompanion.cfg"), "[Mining]\nCopperOreSeconds = 60\nWorkSeconds = 30\nRestSeconds = " + rest + "\n");
     });
 
     /// <summary>An anchor, then a mine built from picked-up materials.</summary>
@@ -204,10 +204,7 @@ namespace VillageCompanion.Tests {
 
     [Fact]
     public void MinerWhoRestsOverAMinuteByItsExitWalksBackIn() {
-      using var game = new Game(beforeLoad: dir => {
-        Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, "local.valheim.villagecompanion.cfg"), "[Mining]\nWorkSeconds = 30\nRestSeconds = 70\n");
-      });
+      using var game = Fast(70);
       (VillagerMine mine, Villager sten) = Mining(game);
       double restEnds = sten.View.GetZDO().GetLong("vc_mineShift") / 1000.0 + 100.0;
       game.Wait((float)(restEnds - ZNet.instance.GetTimeSeconds()) - 0.1f);
