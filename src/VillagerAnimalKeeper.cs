@@ -6,49 +6,6 @@ using HarmonyLib;
 
 namespace VillageCompanion
 {
-    [HarmonyPatch(typeof(MonsterAI), "UpdateAI")]
-    internal static class VillagerHaulAI
-    {
-        [HarmonyPriority(Priority.First)]
-        private static bool Prefix(MonsterAI __instance, float __0, ref bool __result)
-        {
-            // The gatherer hut job takes precedence. When it handles the tick, the game's own AI
-            // update is skipped and reported as handled.
-            if (GathererHutJob.WorkerTick(__instance.GetComponent<Villager>(), __0)) { __result = true; return false; }
-            VillagerHauler hauler = __instance.GetComponent<VillagerHauler>();
-            // Falls back to the original UpdateAI whenever the hauler is absent or declines this
-            // tick.
-            if (hauler == null || !hauler.Tick(__0)) return true;
-            __result = true;
-            return false;
-        }
-    }
-
-    internal static class LoadedResourceScan
-    {
-        private static class Snapshot<T> where T : UnityEngine.Object
-        {
-            private static T[] items = new T[0];
-            private static ZNetScene scene;
-            private static float lastScan = float.NegativeInfinity;
-            internal static T[] Get()
-            {
-                ZNetScene active = ZNetScene.instance; float now = Time.time;
-                // With no active scene, the cache is reset to an empty array so a later scene
-                // always forces a fresh scan.
-                if (active == null) { items = new T[0]; scene = null; lastScan = float.NegativeInfinity; return items; }
-                // The snapshot is rescanned when the scene instance changes, when time runs
-                // backward, or once 0.5 seconds have passed since the last scan. Between scans,
-                // callers share one cached array that can hold destroyed objects.
-                if (!ReferenceEquals(scene, active) || now < lastScan || now - lastScan >= .5f)
-                { items = UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None); scene = active; lastScan = now; }
-                return items;
-            }
-        }
-        internal static ItemDrop[] Drops { get { return Snapshot<ItemDrop>.Get(); } }
-        internal static Pickable[] Plants { get { return Snapshot<Pickable>.Get(); } }
-    }
-
     public static class AnimalKeeperRules
     {
         /// <summary>
