@@ -171,8 +171,7 @@ namespace VillageCompanion
                 // are fed, the fetch test below proves nothing.
                 Check(first.GetComponent<Tameable>().IsHungry() &&
                     second.GetComponent<Tameable>().IsHungry(), "founders initially hungry");
-                var haul = worker.GetComponent<VillagerHauler>();
-                haul.Assign(new List<Vector3> { origin }, 7f, false);
+                worker.GetComponent<VillagerHauler>().Assign(new List<Vector3> { origin }, 7f, false);
                 Check(worker.AnimalKeeping, "grid area activates keeper job");
             }
             catch (Exception e) { Fail(e); yield break; }

@@ -135,9 +135,9 @@ namespace VillageCompanion
                 float min = 10000f; float max = -10000f;
                 for (int dx = -3; dx <= 3; dx++) for (int dz = -5; dz <= 5; dz++)
                 {
-                    float point;
-                    if (!ZoneSystem.instance.GetGroundHeight(origin + new Vector3(dx, 0f, dz), out point)) throw new Exception("No test-base ground");
-                    max = Mathf.Max(max, point); min = Mathf.Min(min, point);
+                    float height;
+                    if (!ZoneSystem.instance.GetGroundHeight(origin + new Vector3(dx, 0f, dz), out height)) throw new Exception("No test-base ground");
+                    max = Mathf.Max(max, height); min = Mathf.Min(min, height);
                 }
                 origin.y = max + 0.10f;
                 Plugin.Instance.Log("BASE TEST building 6x8m cabin at " + origin + " terrain variation=" + (max - min));
@@ -236,10 +236,10 @@ namespace VillageCompanion
             item.m_stack = 3;
             drop = ItemDrop.DropItem(item, 3, P(0f, -7f) + Vector3.up, Quaternion.identity).gameObject;
             VillagerHauler hauler = npc.GetComponent<VillagerHauler>();
-            var chestTargets = new List<Vector3>(); chestTargets.Add(P(0f, -7f));
+            var stamps = new List<Vector3>(); stamps.Add(P(0f, -7f));
             // The haul target is the drop spot outside, radius 3, so the wood must be carried in
             // through the doorway to the chest.
-            hauler.Assign(chestTargets, 3f);
+            hauler.Assign(stamps, 3f);
             Plugin.Instance.Log("BASE TEST PHASE haul outside wood into indoor chest through open doorway");
             end = Time.time + 65f;
             while (Time.time < end && chest.GetInventory().CountItems("$item_wood") < 3) yield return new WaitForSeconds(1f);

@@ -23,7 +23,7 @@ namespace VillageCompanion
         Character troll, secondTroll;
         string enemyPrefab;
         int enemyCount;
-        static bool HasBow(ItemDrop.ItemData item) { return item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow; }
+        static bool IsBow(ItemDrop.ItemData item) { return item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow; }
         static bool IsNativeBow(GameObject item) { return item != null && item.GetComponent<ItemDrop>() != null && item.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow; }
         float initialEnemyHealth;
         internal static int TrollDeaths;
@@ -135,7 +135,7 @@ namespace VillageCompanion
         bool EnemyHasBow(Character enemy)
         {
             Humanoid humanoid = enemy as Humanoid;
-            return humanoid != null && humanoid.GetInventory().GetAllItems().Exists(HasBow);
+            return humanoid != null && humanoid.GetInventory().GetAllItems().Exists(IsBow);
         }
 
         /// <summary>
@@ -408,18 +408,18 @@ namespace VillageCompanion
             // The battle ends after 180 s, or when all guards or all enemies are dead; progress is
             // logged every 10 s.
             float deadline = Time.time + 180f, nextLog = 0f, start = Time.time;
-            float[] moved4 = new float[4];
+            float[] maxDisplacement = new float[4];
             while (Time.time < deadline && guards.Exists(IsAliveVillager) && enemies.Exists(IsAliveEnemy))
             {
                 // Destroyed guards compare equal to null, so their maximum displacement stops
                 // updating.
                 for (int guardIndex = 0; guardIndex < 4; guardIndex++) if (guards[guardIndex] != null)
-                        moved4[guardIndex] = Mathf.Max(moved4[guardIndex], Vector3.Distance(guards[guardIndex].transform.position, stations[guardIndex]));
+                        maxDisplacement[guardIndex] = Mathf.Max(maxDisplacement[guardIndex], Vector3.Distance(guards[guardIndex].transform.position, stations[guardIndex]));
                 if (Time.time >= nextLog)
                 {
                     nextLog = Time.time + 10f;
                     string hp = "DEFENSE TEST PROGRESS trollHP=" + (troll == null ? 0 : troll.GetHealth()) + "," + (secondTroll == null ? 0 : secondTroll.GetHealth());
-                    for (int i = 0; i < 4; i++) hp += " npc" + i + "=" + (guards[i] == null ? "dead" : guards[i].Human.GetHealth().ToString("F0")) + " moved=" + moved4[i].ToString("F1");
+                    for (int i = 0; i < 4; i++) hp += " npc" + i + "=" + (guards[i] == null ? "dead" : guards[i].Human.GetHealth().ToString("F0")) + " moved=" + maxDisplacement[i].ToString("F1");
                     Plugin.Instance.Log(hp);
                 }
                 yield return null;
@@ -431,7 +431,7 @@ namespace VillageCompanion
             for (int guardIndex = 0; guardIndex < 4; guardIndex++)
                 Plugin.Instance.Log("DEFENSE TEST RESULT npc" + guardIndex + " alive=" + (guards[guardIndex] != null && !guards[guardIndex].Human.IsDead()) +
                     " health=" + (guards[guardIndex] == null ? 0 : guards[guardIndex].Human.GetHealth()) +
-                    " maxDisplacement=" + moved4[guardIndex]);
+                    " maxDisplacement=" + maxDisplacement[guardIndex]);
             // Only enemies are removed here; the wall and guards stay in the world.
             foreach (Character e in enemies) if (e != null) ZNetScene.instance.Destroy(e.gameObject);
             PlayerAt(playerPosition); Player.m_localPlayer.SetGodMode(originalGod);

@@ -17,8 +17,8 @@ namespace VillageCompanion
         private Container output, supplies;
         private Pickable wild, protectedResource, crop;
         private Vector3 origin;
-        private bool clockCaptured, priorDebugTime;
-        private float priorTime;
+        private bool clockCaptured, priorDebugTimeOfDay;
+        private float priorDebugTime;
         /// <summary>
         /// Unique per run, so cleanup can tell this run's objects from leftovers of earlier runs.
         /// </summary>
@@ -96,7 +96,7 @@ namespace VillageCompanion
             yield return new WaitForSeconds(6f);
             // The clock must be captured before it is forced, and clockCaptured set, so Cleanup
             // restores it only when there is something to restore.
-            priorDebugTime = EnvMan.instance.m_debugTimeOfDay; priorTime = EnvMan.instance.m_debugTime;
+            priorDebugTimeOfDay = EnvMan.instance.m_debugTimeOfDay; priorDebugTime = EnvMan.instance.m_debugTime;
             // Pins time of day at 0.5 for a fixed daytime during the checks.
             clockCaptured = true; EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f;
             yield return new WaitForSeconds(3f);
@@ -151,7 +151,7 @@ namespace VillageCompanion
                 Check(ChestFilters.For(output).Set(0, "Mushroom") && ChestFilters.For(output).Set(1, "Carrot"), "output chest filters set");
                 Check(VillagerClasses.Set(worker, "haul"), "hauler class assigned");
                 var hauler = worker.GetComponent<VillagerHauler>();
-                var run = new List<Vector3> { origin }; hauler.Assign(run, 7f);
+                hauler.Assign(new List<Vector3> { origin }, 7f);
             }
             catch (Exception e) { Fail(e); yield break; }
             // Polls each frame until a mushroom arrives or 100 seconds pass; the check below then
@@ -192,7 +192,7 @@ namespace VillageCompanion
                 var harvester = worker.GetComponent<VillagerHauler>();
                 // Reassigns the same route in harvest mode; the worker now carries the cultivator
                 // needed to replant.
-                var harvestRun = new List<Vector3> { origin }; harvester.Assign(harvestRun, 7f, true);
+                harvester.Assign(new List<Vector3> { origin }, 7f, true);
             }
             catch (Exception e) { Fail(e); yield break; }
             deadline = Time.time + 120f;
@@ -230,7 +230,7 @@ namespace VillageCompanion
         private void Cleanup()
         {
             if (clockCaptured && EnvMan.instance != null)
-            { EnvMan.instance.m_debugTimeOfDay = priorDebugTime; EnvMan.instance.m_debugTime = priorTime; clockCaptured = false; }
+            { EnvMan.instance.m_debugTimeOfDay = priorDebugTimeOfDay; EnvMan.instance.m_debugTime = priorDebugTime; clockCaptured = false; }
             // Plants this run created outside Spawn, such as replants, carry the run id and are
             // added here so they are removed too.
             foreach (var plant in UnityEngine.Object.FindObjectsByType<Plant>(FindObjectsSortMode.None))

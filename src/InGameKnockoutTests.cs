@@ -168,7 +168,7 @@ namespace VillageCompanion
                 HitData melee = new HitData(); melee.m_damage.m_blunt = 100; melee.SetAttacker(archer.Human); boar.Damage(melee);
                 // A hit carrying only the knockout marker goes to the deer, which must stay
                 // unaffected because it is not tameable.
-                HitData groupOnly = new HitData(); groupOnly.m_statusEffectHash = KnockoutArrow.HitMarker; groupOnly.SetAttacker(archer.Human); deer.Damage(groupOnly);
+                HitData markerOnly = new HitData(); markerOnly.m_statusEffectHash = KnockoutArrow.HitMarker; markerOnly.SetAttacker(archer.Human); deer.Damage(markerOnly);
             }
             catch (Exception e) { Fail(e); yield break; }
             yield return new WaitForSeconds(1);
@@ -185,8 +185,8 @@ namespace VillageCompanion
                 Check(knockout.Sleeping && knockout.Data.GetLong("vc_koUntil") == until, "sleep and protection restored from world record");
                 // Flattened direction toward the archer; the player is set four units from the
                 // boar on that side, facing back toward the archer.
-                Vector3 owner = (archer.transform.position - boar.transform.position).normalized; owner.y = 0;
-                MovePlayer(Ground(boar.transform.position + owner * 4f), Quaternion.LookRotation(owner, Vector3.up)); movedPlayer = true;
+                Vector3 towardArcher = (archer.transform.position - boar.transform.position).normalized; towardArcher.y = 0;
+                MovePlayer(Ground(boar.transform.position + towardArcher * 4f), Quaternion.LookRotation(towardArcher, Vector3.up)); movedPlayer = true;
                 Check(knockout.ToggleDrag(Player.m_localPlayer), "rope attached to sleeping animal");
                 Check(!boar.GetComponent<Rigidbody>().detectCollisions, "dragged boar ignores obstacle collisions");
             }

@@ -71,10 +71,9 @@ namespace VillageCompanion
             while (Player.m_localPlayer == null || ZNetScene.instance == null || ZNetScene.instance.GetPrefab("VC_Villager") == null) yield return null;
             // The test only runs in the world with this exact name.
             yield return new WaitForSeconds(5f); if (ZNet.instance.GetWorldName() != "VillagerCreative") yield break;
-            var enabled = Plugin.Instance.Config.Bind("Diagnostics","RunPatrolTests",false,"One-time patrol and player collision checks in VillagerCreative only.");
             // The setting is cleared and saved before the test starts, so a crash midway does not
             // rerun it on the next load.
-            enabled.Value = false; Plugin.Instance.Config.Save();
+            Plugin.Instance.Config.Bind("Diagnostics","RunPatrolTests",false,"One-time patrol and player collision checks in VillagerCreative only.").Value = false; Plugin.Instance.Config.Save();
             try
             {
                 // Kept so cleanup can restore the configured range after the test lowers it to 5.

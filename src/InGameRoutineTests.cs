@@ -145,7 +145,7 @@ namespace VillageCompanion
     /// </summary>
     public sealed class InGameRoutineExtraTests : MonoBehaviour
     {
-        VillagerMine mine; bool debug; float time; bool captured;
+        VillagerMine mine; bool originalDebug; float originalTime; bool captured;
         readonly List<GameObject> temporary = new List<GameObject>();
         readonly List<Villager> workers = new List<Villager>();
         void Check(bool value, string name) { if (!value) throw new System.Exception(name); Plugin.Instance.Log("ROUTINE EXTRA check " + name); }
@@ -158,7 +158,7 @@ namespace VillageCompanion
             // The fixed height means this test does not sample the ground, unlike the routine
             // test; it assumes the flat test world's terrain.
             bool failed = false; Vector3 origin = new Vector3(-282f, 37.65f, -70f);
-            try { debug = EnvMan.instance.m_debugTimeOfDay; time = EnvMan.instance.m_debugTime; captured = true; EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = .5f; }
+            try { originalDebug = EnvMan.instance.m_debugTimeOfDay; originalTime = EnvMan.instance.m_debugTime; captured = true; EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = .5f; }
             catch (System.Exception error) { Plugin.Instance.Log("ROUTINE EXTRA ERROR " + error); failed = true; }
             yield return new WaitForSeconds(4f);
             if (phase.Value == 2)
@@ -176,9 +176,8 @@ namespace VillageCompanion
                     int matching = 0; foreach (ZDO z in Settlement.Anchors()) if (z.GetString("vc_settlement", "") == expected) matching++;
                     Check(matching == 1, "reload does not trigger duplicate rebuild");
                     int found = 0;
-                    foreach (Villager item in Plugin.Instance.villagers)
+                    foreach (Villager villager in Plugin.Instance.villagers)
                     {
-                        Villager villager = item;
                         // Only villagers named Birger or Leif are checked, as the two saved
                         // haulers; the count check below needs exactly both.
                         if (villager != null && (villager.Human.m_name == "Birger" || villager.Human.m_name == "Leif"))
@@ -194,7 +193,7 @@ namespace VillageCompanion
                 // The phase is reset even when a reload check fails, so the verification runs only
                 // once per save.
                 phase.Value = 0; Plugin.Instance.Config.Save();
-                if (captured) { EnvMan.instance.m_debugTimeOfDay = debug; EnvMan.instance.m_debugTime = time; }
+                if (captured) { EnvMan.instance.m_debugTimeOfDay = originalDebug; EnvMan.instance.m_debugTime = originalTime; }
                 yield break;
             }
             if (!failed) try
@@ -270,7 +269,7 @@ namespace VillageCompanion
             if (failed) { phase.Value = 0; Plugin.Instance.Config.Save(); }
             foreach (GameObject obj in temporary)
                 if (obj != null && obj.GetComponent<ZNetView>() != null) ZNetScene.instance.Destroy(obj);
-            if (captured) { EnvMan.instance.m_debugTimeOfDay = debug; EnvMan.instance.m_debugTime = time; }
+            if (captured) { EnvMan.instance.m_debugTimeOfDay = originalDebug; EnvMan.instance.m_debugTime = originalTime; }
         }
     }
 }

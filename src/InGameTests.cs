@@ -60,22 +60,22 @@ public sealed class InGameTests : MonoBehaviour
         }
         catch(System.Exception e){Plugin.Instance.Log("IN-GAME TEST ERROR "+e);Cleanup();yield break;}
         yield return new WaitForSeconds(2f);
-        Inventory human;
+        Inventory inventory;
         VillagerInventory equipment;
         ItemDrop.ItemData starter;
         ItemDrop.ItemData replacement;
         try
         {
-            human=testVillager.Human.GetInventory();
+            inventory=testVillager.Human.GetInventory();
             equipment=testVillager.GetComponent<VillagerInventory>();
             Check(testVillager.TryClaim(Player.m_localPlayer) && testVillager.CanControl,"villager claimed by local character");
             // Locates the starter club by prefab name. The inventory must hold exactly three
             // starter items.
-            starter=human.GetAllItems().Find(i=>i.m_dropPrefab!=null && i.m_dropPrefab.name=="Club");
-            Check(human.GetAllItems().Count==3 && starter!=null,"three starter items present");
+            starter=inventory.GetAllItems().Find(i=>i.m_dropPrefab!=null && i.m_dropPrefab.name=="Club");
+            Check(inventory.GetAllItems().Count==3 && starter!=null,"three starter items present");
             Check(equipment.Locked(starter),"starter club locked");
-            Check(human.AddItem(ObjectDB.instance.GetItemPrefab("SwordBronze"),1),"replacement added");
-            replacement=human.GetAllItems().Find(i=>i.m_dropPrefab!=null && i.m_dropPrefab.name=="SwordBronze");
+            Check(inventory.AddItem(ObjectDB.instance.GetItemPrefab("SwordBronze"),1),"replacement added");
+            replacement=inventory.GetAllItems().Find(i=>i.m_dropPrefab!=null && i.m_dropPrefab.name=="SwordBronze");
             // Adding a replacement is not enough to release the lock on the starter. Only
             // equipping the replacement releases it, as the next check shows.
             Check(equipment.Locked(starter),"adding replacement does not unlock starter");
@@ -131,7 +131,7 @@ public sealed class InGameTests : MonoBehaviour
             var bowDurability=bow.m_durability;
             // A drain of 10000 is far larger than any durability the bow has. The durability must
             // still be unchanged afterwards.
-            var drain=AccessTools.Method(typeof(Humanoid),"DrainEquipedItemDurability");drain.Invoke(testVillager.Human,new object[]{bow,10000f});
+            AccessTools.Method(typeof(Humanoid),"DrainEquipedItemDurability").Invoke(testVillager.Human,new object[]{bow,10000f});
             Check(bow.m_durability==bowDurability && bow.m_equipped,"equipped bow resists durability drain");
             Check(!VillagerBowDefense.Hostile(testVillager.Human,Player.m_localPlayer),"bow targeting excludes player");
             Plugin.Instance.Log("IN-GAME TEST COMPLETE; observing live NPC for ten seconds.");
@@ -178,11 +178,11 @@ public sealed class InGameTests : MonoBehaviour
             var clone=cargo.Clone();clone.m_stack=7;
             var worldCargo=ItemDrop.DropItem(clone,7,testVillager.transform.position+Vector3.right*0.8f+Vector3.up,Quaternion.identity);
             haulObjects.Add(worldCargo.gameObject);
-            var ungrantedItem=ObjectDB.instance.GetItemPrefab("Resin").GetComponent<ItemDrop>().m_itemData.Clone();
-            ungrantedItem.m_dropPrefab=ObjectDB.instance.GetItemPrefab("Resin");
+            var outsideItem=ObjectDB.instance.GetItemPrefab("Resin").GetComponent<ItemDrop>().m_itemData.Clone();
+            outsideItem.m_dropPrefab=ObjectDB.instance.GetItemPrefab("Resin");
             // The resin is dropped 15 units away, outside the painted area. It must stay on the
             // ground with its stack of 1 untouched.
-            outsideDrop=ItemDrop.DropItem(ungrantedItem,1,testVillager.transform.position+Vector3.right*15f+Vector3.up,Quaternion.identity);
+            outsideDrop=ItemDrop.DropItem(outsideItem,1,testVillager.transform.position+Vector3.right*15f+Vector3.up,Quaternion.identity);
             haulObjects.Add(outsideDrop.gameObject);
         }
         catch(System.Exception e){Plugin.Instance.Log("IN-GAME TEST ERROR "+e);Cleanup();yield break;}

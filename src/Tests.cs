@@ -140,7 +140,7 @@ public sealed class InGameDevBuilderTests : MonoBehaviour
             }
             // Filtering on "mushroom" must leave a non-empty table in which every piece name
             // contains that word.
-            var filtered = DevBuilder.Filter("mushroom", 0);
+            DevBuilder.Filter("mushroom", 0);
             if (DevBuilder.Table.m_pieces.Count == 0 ||
                 DevBuilder.Table.m_pieces.Exists(p => p.name.IndexOf("mushroom", StringComparison.OrdinalIgnoreCase) < 0))
                 throw new Exception("Search filter failed");
@@ -152,8 +152,8 @@ public sealed class InGameDevBuilderTests : MonoBehaviour
         finally
         {
             // Removes the test placements through the network scene, even after a failure.
-            foreach (var item in temporary)
-                if (item != null) ZNetScene.instance.Destroy(item);
+            foreach (var placed in temporary)
+                if (placed != null) ZNetScene.instance.Destroy(placed);
         }
     }
 }
