@@ -60,7 +60,7 @@ namespace VillageCompanion {
     /// under 2 vertical units of it. Without a route, wanders around home within the guard radius,
     /// which is never less than 1.
     /// </summary>
-    internal void BowPatrol(float dt) {
+    internal void Patrol(float dt) {
       if (patrolRoute.Count > 0) {
         Vector3 offset = patrolRoute[patrolIndex] - transform.position;
         float height = Mathf.Abs(offset.y);
@@ -82,10 +82,10 @@ namespace VillageCompanion {
     /// </summary>
     internal void IgnorePlayerCollisions() {
       Collider[] villagerColliders = GetComponentsInChildren<Collider>(true);
-      ZDO holderZdo = View == null ? null : View.GetZDO();
-      string holderMode =
-          holderZdo == null ? mode : holderZdo.GetString("vc_mode", mode);
-      bool holderFollows = holderMode == "follow";
+      ZDO ownZdo = View == null ? null : View.GetZDO();
+      string ownMode =
+          ownZdo == null ? mode : ownZdo.GetString("vc_mode", mode);
+      bool ownFollows = ownMode == "follow";
       foreach (Player player in Player.GetAllPlayers()) {
         foreach (Collider playerCollider in player.GetComponentsInChildren<Collider>(true)) {
           foreach (Collider villagerCollider in villagerColliders) {
@@ -94,7 +94,7 @@ namespace VillageCompanion {
             if (villagerCollider == null || playerCollider == null) continue;
             if (villagerCollider.isTrigger || playerCollider.isTrigger ||
                 !villagerCollider.enabled || !playerCollider.enabled) continue;
-            bool ignore = !holderFollows;
+            bool ignore = !ownFollows;
             // Physics.IgnoreCollision is called only when the pair's flag actually changes,
             // because this runs every half second for every player and villager collider pair.
             if (Physics.GetIgnoreCollision(villagerCollider, playerCollider) != ignore)
@@ -109,7 +109,7 @@ namespace VillageCompanion {
         string otherMode =
             otherZdo == null ? other.mode : otherZdo.GetString("vc_mode", other.mode);
         bool otherFollows = otherMode == "follow";
-        bool ignore = !holderFollows || !otherFollows;
+        bool ignore = !ownFollows || !otherFollows;
         foreach (Collider otherCollider in other.GetComponentsInChildren<Collider>(true)) {
           foreach (Collider villagerCollider in villagerColliders) {
             if (villagerCollider == null || otherCollider == null) continue;
@@ -387,7 +387,7 @@ namespace VillageCompanion {
         UpdateFollower();
       }
       // Patrols go back and forth, ping-pong style. On a 3-point route the indices run 0,1,2,1,0,1
-      // and so on. Routes with one point are held by BowPatrol instead. Waypoints do not advance
+      // and so on. Routes with one point are held by Patrol instead. Waypoints do not advance
       // while a target is engaged.
       if (mode == "guard" && patrolRoute.Count > 1 && ai.GetTargetCreature() == null) {
         Vector3 offset = transform.position - patrolRoute[patrolIndex];

@@ -61,17 +61,17 @@ namespace VillageCompanion
                 if (EffectArea.IsPointInsideArea(animal.transform.position, EffectArea.Type.Burning) != null)
                     AddWarning(warnings, species + ": damaging fire too close; move the fire or pen.");
                 if (baseAi != null && baseAi.IsAlerted()) AddWarning(warnings, species + ": frightened; check enemies nearby.");
-                MonsterAI productAi = animal.GetComponent<MonsterAI>();
-                if (tame != null && tame.IsHungry() && productAi != null)
+                MonsterAI animalAi = animal.GetComponent<MonsterAI>();
+                if (tame != null && tame.IsHungry() && animalAi != null)
                 {
                     bool available = false;
-                    foreach (ItemDrop candidate in productAi.m_consumeItems)
+                    foreach (ItemDrop candidate in animalAi.m_consumeItems)
                     {
                         ItemDrop.ItemData candidateData = Farming.PrefabItem(candidate);
                         if (villager.Human.GetInventory().CountItems(candidateData.m_shared.m_name) > 0) { available = true; break; }
-                        foreach (ChestFilters food in ChestFilters.Loaded)
-                            if (food != null && area.Near(food.transform.position, Plugin.Instance.HaulDeliveryRange.Value) && food.Accessible() && !food.Chest.IsInUse() && food.Accepts(candidateData)
-                                && food.Chest.GetInventory().CountItems(candidateData.m_shared.m_name) > 0) { available = true; break; }
+                        foreach (ChestFilters chest in ChestFilters.Loaded)
+                            if (chest != null && area.Near(chest.transform.position, Plugin.Instance.HaulDeliveryRange.Value) && chest.Accessible() && !chest.Chest.IsInUse() && chest.Accepts(candidateData)
+                                && chest.Chest.GetInventory().CountItems(candidateData.m_shared.m_name) > 0) { available = true; break; }
                         if (available) break;
                     }
                     if (!available) AddWarning(warnings, species + ": hungry; stock suitable food in a marked, accessible chest.");
@@ -192,9 +192,9 @@ namespace VillageCompanion
                     continue;
                 }
                 if (Array.IndexOf(Species, SpeciesOf(animal)) < 0) continue;
-                Tameable tame = animal.GetComponent<Tameable>(); MonsterAI productAi = animal.GetComponent<MonsterAI>();
-                if (tame == null || productAi == null || !tame.IsHungry()) continue;
-                foreach (ItemDrop candidate in productAi.m_consumeItems)
+                Tameable tame = animal.GetComponent<Tameable>(); MonsterAI animalAi = animal.GetComponent<MonsterAI>();
+                if (tame == null || animalAi == null || !tame.IsHungry()) continue;
+                foreach (ItemDrop candidate in animalAi.m_consumeItems)
                 {
                     ItemDrop.ItemData candidateData = Farming.PrefabItem(candidate);
                     // Food already carried takes priority over fetching from a chest.

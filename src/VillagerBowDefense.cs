@@ -120,7 +120,7 @@ public sealed class VillagerBowDefense : MonoBehaviour
             Plugin.Instance.Log("Bow recovery started: villager=" + villager.Human.m_name +
                 " center=" + recoveryCenter);
         }
-        if (!recovering) { villager.BowPatrol(dt); return; }
+        if (!recovering) { villager.Patrol(dt); return; }
         // Recovery ends within 0.8 m horizontally (0.64 squared) but only starts beyond 1 m. The
         // gap keeps the villager from toggling at the edge.
         if (offset.sqrMagnitude < 0.64f && height < 1f)
@@ -155,8 +155,8 @@ public sealed class VillagerBowDefense : MonoBehaviour
                     // not around the anchor.
                     Vector3 candidate = recoveryCenter + Quaternion.Euler(0f, attempt * 30f, 0f) *
                         Vector3.forward * 3f;
-                    ZoneSystem.instance.GetGroundHeight(candidate, out float candidateYaw);
-                    candidate.y = candidateYaw;
+                    ZoneSystem.instance.GetGroundHeight(candidate, out float candidateHeight);
+                    candidate.y = candidateHeight;
                     // Candidates more than 1.5 m above or below the start point, or without a
                     // path, are skipped. If none qualify, the goal stays at the current position.
                     if (Mathf.Abs(candidate.y - recoveryCenter.y) > 1.5f ||
@@ -454,7 +454,7 @@ internal static class VillagerMeleePatrolAI
         // only for melee/unarmed defenders without a target.
         if (weapon != null && weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow)
             return;
-        defender.BowPatrol(__0);
+        defender.Patrol(__0);
     }
 }
 

@@ -73,7 +73,7 @@ namespace VillageCompanion
   [HarmonyLib.HarmonyPatch(typeof(Player),"SetMouseLook")] internal static class CommandLookBlock
   { static bool Prefix(){return !CommandMenu.Choosing && !DevBuilderCatalogUI.BlockInput;}}
   [HarmonyLib.HarmonyPatch(typeof(GameCamera),"UpdateMouseCapture")] internal static class CommandCursor
-  { [HarmonyLib.HarmonyPriority(800)] static bool Prefix()
+  { [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.First)] static bool Prefix()
     { if(!CommandMenu.Choosing && !DevBuilderCatalogUI.BlockInput)return true;
       CommandMenu.ReleaseMenuCursor();return false;
     }

@@ -35,11 +35,11 @@ namespace VillageCompanion
         readable=new Texture2D(source.texture.width,source.texture.height,TextureFormat.RGBA32,false);readable.ReadPixels(new Rect(0,0,readable.width,readable.height),0,0);readable.Apply();
         Rect rect=source.textureRect;
         for(int y=0;y<size;y++)for(int x=0;x<size;x++)
-        { Color source_pixel=readable.GetPixelBilinear((rect.x+(x+.5f)*rect.width/size)/readable.width,(rect.y+(y+.5f)*rect.height/size)/readable.height),behind=target[(bottom+y)*128+left+x];
+        { Color sourcePixel=readable.GetPixelBilinear((rect.x+(x+.5f)*rect.width/size)/readable.width,(rect.y+(y+.5f)*rect.height/size)/readable.height),behind=target[(bottom+y)*128+left+x];
           // Standard "over" blend: e.g. source alpha 0.5 over behind alpha 1 gives alpha 1, and
           // colors are weighted by alpha.
-          float alpha=source_pixel.a+behind.a*(1-source_pixel.a);
-          if(alpha>0)target[(bottom+y)*128+left+x]=new Color((source_pixel.r*source_pixel.a+behind.r*behind.a*(1-source_pixel.a))/alpha,(source_pixel.g*source_pixel.a+behind.g*behind.a*(1-source_pixel.a))/alpha,(source_pixel.b*source_pixel.a+behind.b*behind.a*(1-source_pixel.a))/alpha,alpha);
+          float alpha=sourcePixel.a+behind.a*(1-sourcePixel.a);
+          if(alpha>0)target[(bottom+y)*128+left+x]=new Color((sourcePixel.r*sourcePixel.a+behind.r*behind.a*(1-sourcePixel.a))/alpha,(sourcePixel.g*sourcePixel.a+behind.g*behind.a*(1-sourcePixel.a))/alpha,(sourcePixel.b*sourcePixel.a+behind.b*behind.a*(1-sourcePixel.a))/alpha,alpha);
         }
       }finally{RenderTexture.active=previous;RenderTexture.ReleaseTemporary(temporary);if(readable!=null)UnityEngine.Object.Destroy(readable);}
     }
@@ -50,8 +50,8 @@ namespace VillageCompanion
       string key=zdo.GetString("vc_class",""); if(Array.IndexOf(Keys,key)>=0)return key;
       // Falls back to the older vc_mode value when vc_class is missing or unknown; "farm" maps to
       // harvest and "guard" maps to defender.
-      string migration=zdo.GetString("vc_mode","guard");
-      return migration=="farm"?"harvest":(migration=="haul"||migration=="mine"||migration=="animal")?migration:"defender";
+      string legacyMode=zdo.GetString("vc_mode","guard");
+      return legacyMode=="farm"?"harvest":(legacyMode=="haul"||legacyMode=="mine"||legacyMode=="animal")?legacyMode:"defender";
     }
     /// <summary>
     /// An unknown key shows the first name instead of throwing.

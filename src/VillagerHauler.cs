@@ -79,7 +79,7 @@ namespace VillageCompanion
             // Every job, block and timer from the previous area is dropped, and nextPlan = 0 makes
             // the first Tick plan at once inside the new area.
             villager.collect = false; resource = null; seedSource = null; cropRecipe = null; pickup = null; sourceMine = null; destination = null; deliveryItem = null; hasRoam = false; blocked.Clear(); nextPlan = 0f; SetStatus("Seeking items");
-            Plugin.Instance.Log("Haul area assigned: villager=" + ((Character)villager.Human).m_name + " stamps=" + area.Stamps.Count + " brushRadius=" + area.Radius);
+            Plugin.Instance.Log("Haul area assigned: villager=" + villager.Human.m_name + " stamps=" + area.Stamps.Count + " brushRadius=" + area.Radius);
             villager.SaveNow();
         }
 
@@ -107,7 +107,7 @@ namespace VillageCompanion
             {
                 area = new HaulArea(HaulArea.ConvertPainted(area.Stamps, area.Radius), -1, 0);
                 if (villager.View.IsOwner()) villager.View.GetZDO().Set("vc_areaGridYaw", 0f);
-                Plugin.Instance.Log("Converted saved work area to grid: " + ((Character)villager.Human).m_name + " cells=" + area.Stamps.Count);
+                Plugin.Instance.Log("Converted saved work area to grid: " + villager.Human.m_name + " cells=" + area.Stamps.Count);
             }
             cargo.Clear();
             // Each saved index must fall inside items, or the indexer throws. Amounts are capped
@@ -124,7 +124,7 @@ namespace VillageCompanion
             // rather than one per tick.
             if (Status == text) return;
             Status = text;
-            Plugin.Instance.Log("Hauler " + ((Character)villager.Human).m_name + " status=" + text + " cargo=" + CargoCount());
+            Plugin.Instance.Log("Hauler " + villager.Human.m_name + " status=" + text + " cargo=" + CargoCount());
         }
 
         internal int CargoCount() { int count = 0; foreach (int amount in cargo.Values) count += amount; return count; }
@@ -333,7 +333,7 @@ namespace VillageCompanion
                 villager.Human.GetInventory().RemoveItem(requirement.m_resItem.m_itemData.m_shared.m_name, requirement.m_amount);
                 data.Set("vc_replantPending", false); villager.SaveNow();
                 nextPlan = 0f;
-                Plugin.Instance.Log("Farmer replanted " + prefab.name + " villager=" + ((Character)villager.Human).m_name);
+                Plugin.Instance.Log("Farmer replanted " + prefab.name + " villager=" + villager.Human.m_name);
             }
             catch (Exception ex) { SetStatus("Replant pending: " + ex.Message); }
             return true;
@@ -385,7 +385,7 @@ namespace VillageCompanion
                     if (added <= 0) continue;
                     cargo.TryGetValue(carried, out int known); cargo[carried] = known + added;
                 }
-                if (moved > 0) Plugin.Instance.Log("Hauler mine pickup: " + ((Character)villager.Human).m_name + " amount=" + moved + " mine=" + sourceMine.Data.m_uid);
+                if (moved > 0) Plugin.Instance.Log("Hauler mine pickup: " + villager.Human.m_name + " amount=" + moved + " mine=" + sourceMine.Data.m_uid);
                 if (moved > 0) break;
             }
             sourceMine = null;
@@ -413,7 +413,7 @@ namespace VillageCompanion
                     before.TryGetValue(item, out int old); int added = item.m_stack - old;
                     if (added <= 0) continue;
                     cargo.TryGetValue(item, out int known); cargo[item] = known + added;
-                    Plugin.Instance.Log("Hauler pickup: " + ((Character)villager.Human).m_name + " item=" + ChestFilters.ItemKey(item) + " amount=" + added);
+                    Plugin.Instance.Log("Hauler pickup: " + villager.Human.m_name + " item=" + ChestFilters.ItemKey(item) + " amount=" + added);
                 }
             }
             else blocked[pickup] = Time.time + 10f;
@@ -448,7 +448,7 @@ namespace VillageCompanion
                 // seconds so another one is chosen.
                 cargo[deliveryItem] -= moved;
                 if (cargo[deliveryItem] <= 0) cargo.Remove(deliveryItem);
-                Plugin.Instance.Log("Hauler delivered: " + ((Character)villager.Human).m_name + " item=" + ChestFilters.ItemKey(deliveryItem) + " amount=" + moved + " chest=" + destination.View.GetZDO().m_uid);
+                Plugin.Instance.Log("Hauler delivered: " + villager.Human.m_name + " item=" + ChestFilters.ItemKey(deliveryItem) + " amount=" + moved + " chest=" + destination.View.GetZDO().m_uid);
             }
             else blocked[destination] = Time.time + 10f;
             destination = null; deliveryItem = null; nextPlan = 0f; villager.SaveNow();

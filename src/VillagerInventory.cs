@@ -121,8 +121,8 @@ public sealed class VillagerInventory : MonoBehaviour, Interactable
         if (hold || CommandMenu.BlockGameplay || user != Player.m_localPlayer || Villager.Human.IsDead() || Vector3.Distance(user.transform.position, transform.position) > 4f) return false;
         if (!Villager.TryClaim(Player.m_localPlayer))
         {
-            VillagerClaim pending = GetComponent<VillagerClaim>();
-            Notice(pending != null && pending.Claimant == 0 && Settlement.Find(Player.m_localPlayer.GetPlayerID(), transform.position) == null
+            VillagerClaim claim = GetComponent<VillagerClaim>();
+            Notice(claim != null && claim.Claimant == 0 && Settlement.Find(Player.m_localPlayer.GetPlayerID(), transform.position) == null
                 ? "Build a summon anchor before claiming villagers."
                 : "Claim pending or this villager belongs to another player. Try E again once the claim resolves.");
             // Returns true even when the claim fails, so the interaction is consumed and the

@@ -30,9 +30,9 @@ namespace VillageCompanion
         /// </summary>
         internal static void Register(Transform root)
         {
-            GameObject hut = ZNetScene.instance.GetPrefab("piece_chest_wood");
-            if (hut == null) throw new System.Exception("Chest building prefab unavailable.");
-            GameObject mine = Object.Instantiate(hut, root, false);
+            GameObject chest = ZNetScene.instance.GetPrefab("piece_chest_wood");
+            if (chest == null) throw new System.Exception("Chest building prefab unavailable.");
+            GameObject mine = Object.Instantiate(chest, root, false);
             mine.name = "VC_VillagerMine";
             Material colour = null;
             // The first non-null shared material is kept to colour the new model. Every original
@@ -59,12 +59,12 @@ namespace VillageCompanion
             piece.m_icon = ObjectDB.instance.GetItemPrefab("CopperOre").GetComponent<ItemDrop>().m_itemData.GetIcon();
             piece.m_category = Piece.PieceCategory.Misc; piece.m_craftingStation = null; piece.m_enabled = true;
             piece.m_resources = new Piece.Requirement[] { Requirement("Wood", 20), Requirement("Stone", 10), Requirement("CopperOre", 1) };
-            Container workings = mine.GetComponent<Container>();
+            Container output = mine.GetComponent<Container>();
             // 4 x 2 gives 8 slots, which matches the "/8 stacks" shown in Status. Setting
             // m_autoDestroyEmpty to false stops the piece from removing itself when the output is
             // empty.
-            workings.m_name = "Mine output"; workings.m_width = 4; workings.m_height = 2; workings.m_autoDestroyEmpty = false;
-            workings.m_defaultItems = new DropTable(); workings.m_open = null; workings.m_closed = null;
+            output.m_name = "Mine output"; output.m_width = 4; output.m_height = 2; output.m_autoDestroyEmpty = false;
+            output.m_defaultItems = new DropTable(); output.m_open = null; output.m_closed = null;
             WearNTear wear = mine.GetComponent<WearNTear>(); wear.m_health = 1000; wear.m_noRoofWear = true; wear.m_supports = false;
             GameObject visual = mine.transform.Find("VC_MineModel").gameObject;
             // All three wear states point at the same model, so damage never swaps in chest
@@ -72,7 +72,7 @@ namespace VillageCompanion
             wear.m_new = visual; wear.m_worn = visual; wear.m_broken = visual;
             foreach (LODGroup lod in mine.GetComponentsInChildren<LODGroup>(true)) Object.DestroyImmediate(lod);
             foreach (Animator animator in mine.GetComponentsInChildren<Animator>(true)) Object.DestroyImmediate(animator);
-            ZNetView network = mine.GetComponent<ZNetView>(); network.m_persistent = true;
+            mine.GetComponent<ZNetView>().m_persistent = true;
             mine.AddComponent<VillagerMine>(); mine.SetActive(true);
             // The clone must be findable by its name hash in m_namedPrefabs as well as listed in
             // m_prefabs, or saved mines would not respawn after loading.
@@ -169,7 +169,7 @@ namespace VillageCompanion
         private void CleanSlots()
         {
             if (Data == null || ZDOMan.instance == null || !View.IsOwner()) return;
-            for (int index = 0; index < 3; index++)
+            for (int index = 0; index < MineRules.Capacity; index++)
             {
                 ZDOID id = Slot(index);
                 if (id == ZDOID.None) continue;
@@ -180,7 +180,7 @@ namespace VillageCompanion
         internal int AssignedCount()
         {
             int count = 0;
-            for (int index = 0; index < 3; index++) if (Slot(index) != ZDOID.None) count++;
+            for (int index = 0; index < MineRules.Capacity; index++) if (Slot(index) != ZDOID.None) count++;
             return count;
         }
         internal bool Assign(Player player, List<Villager> villagers, out string result)
@@ -206,7 +206,7 @@ namespace VillageCompanion
                 // Detaches the villager from any earlier mine before it takes the first free slot
                 // here.
                 miner.Leave(false);
-                for (int index = 0; index < 3; index++)
+                for (int index = 0; index < MineRules.Capacity; index++)
                 {
                     if (Slot(index) != ZDOID.None) continue;
                     Data.Set("vc_miner" + index, villager.View.GetZDO().m_uid);
@@ -221,7 +221,7 @@ namespace VillageCompanion
         internal void Remove(ZDOID villager)
         {
             if (Data == null || !View.IsOwner()) return;
-            for (int index = 0; index < 3; index++) if (Slot(index) == villager) Data.Set("vc_miner" + index, ZDOID.None);
+            for (int index = 0; index < MineRules.Capacity; index++) if (Slot(index) == villager) Data.Set("vc_miner" + index, ZDOID.None);
         }
         internal void Open(Player player)
         {
@@ -243,7 +243,7 @@ namespace VillageCompanion
         internal int WorkingCount()
         {
             int count = 0;
-            for (int index = 0; index < 3; index++)
+            for (int index = 0; index < MineRules.Capacity; index++)
             {
                 ZDO zdo = ZDOMan.instance.GetZDO(Slot(index));
                 // A miner counts only when it is not night, the villager is not paused, it is
@@ -268,7 +268,7 @@ namespace VillageCompanion
             double elapsed = previousTime == 0 ? 0 : now - previousTime;
             previousTime = now;
             CleanSlots();
-            Player nearby = Player.m_localPlayer; if (nearby != null && nearby.GetPlayerID() == Claimant) RememberDiscoveries(nearby);
+            Player localPlayer = Player.m_localPlayer; if (localPlayer != null && localPlayer.GetPlayerID() == Claimant) RememberDiscoveries(localPlayer);
             // Production needs the claimant to have discovered the selected ore at some point.
             // They do not need to be present now.
             if (!Data.GetBool("vc_mineKnown_" + Ore, false)) return;
@@ -297,7 +297,7 @@ namespace VillageCompanion
         {
             if (Data == null) return;
             Data.Set("vc_mineDestroyed", true);
-            for (int index = 0; index < 3; index++)
+            for (int index = 0; index < MineRules.Capacity; index++)
             {
                 ZDO zdo = ZDOMan.instance.GetZDO(Slot(index));
                 if (zdo == null) continue;

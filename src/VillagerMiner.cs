@@ -195,8 +195,7 @@ namespace VillageCompanion
                 // walking back in afterwards is not judged against time spent inside or resting.
                 if (inside) { Data.Set("vc_mineInside", false); SetHidden(false); Teleport(current.Exit(slot)); villager.SaveNow(); noProgressSince = Time.time; lastProgress = transform.position; }
                 Status = "Resting outside"; noProgressSince = Time.time;
-                MethodInfo method = AccessTools.Method(typeof(BaseAI), "RandomMovementArroundPoint", new[] { typeof(float), typeof(Vector3), typeof(float), typeof(bool) });
-                method.Invoke(ai, new object[] { Time.deltaTime, current.Exit(slot), 1.5f, false });
+                AccessTools.Method(typeof(BaseAI), "RandomMovementArroundPoint", new[] { typeof(float), typeof(Vector3), typeof(float), typeof(bool) }).Invoke(ai, new object[] { Time.deltaTime, current.Exit(slot), 1.5f, false });
                 return;
             }
             // A hidden miner is pinned to the entrance every frame so the saved position stays

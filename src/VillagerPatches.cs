@@ -60,8 +60,8 @@ internal static class VillagerInventoryHint
         VillagerClaim claim = __instance.GetComponent<VillagerClaim>();
         // Unclaimed villagers offer claiming; local control shows either ownership or tribe
         // sharing; others show the claimant's name.
-        string claimant = claim == null || claim.Claimant == 0 ? "Claim & Inventory" : claim.LocalControl ? "Inventory · " + ((Player.m_localPlayer && claim.Claimant == Player.m_localPlayer.GetPlayerID()) ? "Claimed by you" : "Shared with your tribe") : "Claimed by " + claim.ClaimantName;
-        __result = __instance.m_name + "\n<color=yellow><b>[E]</b></color> " + claimant;
+        string claimHint = claim == null || claim.Claimant == 0 ? "Claim & Inventory" : claim.LocalControl ? "Inventory · " + ((Player.m_localPlayer && claim.Claimant == Player.m_localPlayer.GetPlayerID()) ? "Claimed by you" : "Shared with your tribe") : "Claimed by " + claim.ClaimantName;
+        __result = __instance.m_name + "\n<color=yellow><b>[E]</b></color> " + claimHint;
         VillagerRoutine routine = __instance.GetComponent<VillagerRoutine>();
         ZDO zdo = __instance.GetComponent<ZNetView>().GetZDO();
         if (Settlement.Paused(zdo)) __result += "\n" + (routine != null && routine.Status != "" ? routine.Status : zdo.GetBool("vc_workerSleeping") ? "Sleeping" : "Settlement routine");

@@ -71,13 +71,13 @@ namespace VillageCompanion
             foreach (int value in values) writer.Write(value);
         }
 
-        private static void Indices(BinaryReader reader, List<int> values, int items)
+        private static void Indices(BinaryReader reader, List<int> values, int itemCount)
         {
-            int count = Count(reader, items);
+            int count = Count(reader, itemCount);
             for (int i = 0; i < count; i++)
             {
                 int value = reader.ReadInt32();
-                if (value < 0 || value >= items || values.Contains(value))
+                if (value < 0 || value >= itemCount || values.Contains(value))
                     throw new InvalidDataException("Invalid villager item index.");
                 values.Add(value);
             }
