@@ -349,11 +349,11 @@ namespace VillageCompanion {
                         return;
                     }
                     // Remove returns true when the villager was already selected, so a click
-                    // toggles membership. This local hides the selected field.
-                    var selected = selection.Remove(aimed);
-                    if (!selected) selection.Add(aimed);
+                    // toggles membership.
+                    var wasSelected = selection.Remove(aimed);
+                    if (!wasSelected) selection.Add(aimed);
                     Plugin.Instance.Log("Menu selection="
-                        + (selected ? "removed" : "added")
+                        + (wasSelected ? "removed" : "added")
                         + " villager=" + aimed.Human.m_name
                         + " id=" + aimed.Human.GetZDOID()
                         + " count=" + selection.Count + " command=" + command);
@@ -556,13 +556,13 @@ namespace VillageCompanion {
             // unchanged.
             var work = selectedClass == "defender" ? "defend"
                 : selectedClass == "harvest" ? "farm" : selectedClass;
-            TribeButton(classPanel.transform, Label(work), new Vector2(440f, 48f),
+            MenuButton(classPanel.transform, Label(work), new Vector2(440f, 48f),
                 new Vector2(0f, selectedClass == "animal" ? 240f : 45f),
                 () => BeginClassOrder(work));
-            TribeButton(classPanel.transform, "Stop work / stand here", new Vector2(440f, 48f),
+            MenuButton(classPanel.transform, "Stop work / stand here", new Vector2(440f, 48f),
                 new Vector2(0f, selectedClass == "animal" ? 180f : -15f),
                 () => BeginClassOrder("place"));
-            TribeButton(classPanel.transform, "Reselect villagers",
+            MenuButton(classPanel.transform, "Reselect villagers",
                 new Vector2(440f, 48f), new Vector2(0f,
                     selectedClass == "animal" ? 120f : -75f),
                 () => {
@@ -589,7 +589,7 @@ namespace VillageCompanion {
                         new Vector2(280f, 45f), new Vector2(0f, -i * 60f),
                         23f, new Color(1f, .78f, .3f));
                     var name = VillagerAnimalKeeper.Names[i];
-                    TribeButton(classPanel.transform, "−", new Vector2(65f, 45f),
+                    MenuButton(classPanel.transform, "−", new Vector2(65f, 45f),
                         new Vector2(-185f, -i * 60f), () => {
                             // count is captured by the lambda and carries across clicks.
                             // AnimalKeeperRules.Keep bounds it, and the result is written to the
@@ -600,7 +600,7 @@ namespace VillageCompanion {
                                     .SetKeep(species, count);
                             label.text = name + ": " + count;
                         });
-                    TribeButton(classPanel.transform, "+", new Vector2(65f, 45f),
+                    MenuButton(classPanel.transform, "+", new Vector2(65f, 45f),
                         new Vector2(185f, -i * 60f), () => {
                             count = AnimalKeeperRules.Keep(count + 1);
                             foreach (var villager in selection)
@@ -975,8 +975,7 @@ namespace VillageCompanion {
             foreach (var villager in invalid) selectionHighlights.Remove(villager);
             foreach (var pair in selectionRings)
                 if (pair.Value != null) pair.Value.positionCount = 0;
-            foreach (var selectedVillager in selection) {
-                var villager = selectedVillager;
+            foreach (var villager in selection) {
                 if (!selectionHighlights.ContainsKey(villager))
                     selectionHighlights.Add(villager,
                         villager.gameObject.AddComponent<VillagerSelectionHighlight>());
@@ -1061,7 +1060,7 @@ namespace VillageCompanion {
                 Vector2.zero, panelSprite);
             Text("Title", panel.transform, "Villager commands", new Vector2(470f, 60f),
                 new Vector2(0f, 225f), 32f, new Color(1f, .76f, .28f));
-            TribeButton(panel.transform, "Tribe", new Vector2(175f, 40f),
+            MenuButton(panel.transform, "Tribe", new Vector2(175f, 40f),
                 new Vector2(165f, 265f), () => SetStage(Stage.TribeMenu));
             Text("Subtitle", panel.transform,
                 "Set classes in inventory · E confirms selection",
@@ -1175,7 +1174,7 @@ namespace VillageCompanion {
             hintBox.SetActive(false);
         }
 
-        UnityEngine.UI.Button TribeButton(Transform parent, string label, Vector2 size,
+        UnityEngine.UI.Button MenuButton(Transform parent, string label, Vector2 size,
             Vector2 position, UnityEngine.Events.UnityAction action) {
             var entry = Box("TribeButton", parent, size, position, buttonSprite);
             var button = entry.AddComponent<Button>();
@@ -1192,7 +1191,7 @@ namespace VillageCompanion {
                 Vector2.zero, panelSprite);
             Text("TribeTitle", tribePanel.transform, "Tribe", new Vector2(400f, 50f),
                 new Vector2(0f, 310f), 32f, new Color(1f, .76f, .28f));
-            TribeButton(tribePanel.transform, "Commands", new Vector2(170f, 40f),
+            MenuButton(tribePanel.transform, "Commands", new Vector2(170f, 40f),
                 new Vector2(-230f, 345f), () => SetStage(Stage.Menu));
             tribeStatus = Text("TribeStatus", tribePanel.transform, "",
                 new Vector2(610f, 120f), new Vector2(0f, 225f), 20f, Color.white);
@@ -1211,18 +1210,18 @@ namespace VillageCompanion {
             tribeName.textComponent = content;
             tribeName.placeholder = placeholder;
             tribeName.characterLimit = 32;
-            tribeCreate = TribeButton(tribePanel.transform, "Create", new Vector2(145f, 44f),
+            tribeCreate = MenuButton(tribePanel.transform, "Create", new Vector2(145f, 44f),
                 new Vector2(185f, 130f), () => {
                     Tribes.Send("create", tribeName.text);
                     nextTribeRefresh = 0f;
                 });
             tribeRows = new GameObject("TribeRows", typeof(RectTransform));
             tribeRows.transform.SetParent(tribePanel.transform, false);
-            TribeButton(tribePanel.transform, "Previous", new Vector2(140f, 42f),
+            MenuButton(tribePanel.transform, "Previous", new Vector2(140f, 42f),
                 new Vector2(-220f, -280f), () => { tribePage = Math.Max(0, tribePage - 1); nextTribeRefresh = 0f; });
-            TribeButton(tribePanel.transform, "Next", new Vector2(140f, 42f),
+            MenuButton(tribePanel.transform, "Next", new Vector2(140f, 42f),
                 new Vector2(-65f, -280f), () => { tribePage++; nextTribeRefresh = 0f; });
-            tribeLeave = TribeButton(tribePanel.transform, "Leave tribe", new Vector2(200f, 42f),
+            tribeLeave = MenuButton(tribePanel.transform, "Leave tribe", new Vector2(200f, 42f),
                 new Vector2(195f, -280f), () => {
                     Tribes.Send("leave");
                     nextTribeRefresh = 0f;
@@ -1295,7 +1294,7 @@ namespace VillageCompanion {
             }
             int rendered = 0, first = tribePage * 6;
             for (int i = first; i < labels.Count && rendered < 6; i++, rendered++) {
-                var row = TribeButton(tribeRows.transform, labels[i], new Vector2(600f, 42f),
+                var row = MenuButton(tribeRows.transform, labels[i], new Vector2(600f, 42f),
                     new Vector2(0f, 60f - rendered * 49f), actions[i] ?? (() => {}));
                 row.GetComponentInChildren<TextMeshProUGUI>().richText = false;
                 row.interactable = actions[i] != null;
@@ -1421,15 +1420,15 @@ namespace VillageCompanion {
             hutStatus=Text("HutStatus",hutPanel.transform,"",new Vector2(660,145),
                 new Vector2(0,250),19,Color.white);
             hutStatus.richText=false;
-            TribeButton(hutPanel.transform,"Biome gathering",new Vector2(260,42),
+            MenuButton(hutPanel.transform,"Biome gathering",new Vector2(260,42),
                 new Vector2(-180,150),()=>{string m;currentHut.SelectMode(Player.m_localPlayer,
                     "",out m);hutFeedback=m;});
-            TribeButton(hutPanel.transform,"Give 1 sample",new Vector2(260,42),
+            MenuButton(hutPanel.transform,"Give 1 sample",new Vector2(260,42),
                 new Vector2(180,150),()=>{string m;currentHut.SelectMode(Player.m_localPlayer,
                     GathererRules.Samples[hutSample],out m);hutFeedback=m;});
-            TribeButton(hutPanel.transform,"<",new Vector2(50,40),new Vector2(-295,98),
+            MenuButton(hutPanel.transform,"<",new Vector2(50,40),new Vector2(-295,98),
                 ()=>hutSample=(hutSample+GathererRules.Samples.Length-1)%GathererRules.Samples.Length);
-            TribeButton(hutPanel.transform,">",new Vector2(50,40),new Vector2(295,98),
+            MenuButton(hutPanel.transform,">",new Vector2(50,40),new Vector2(295,98),
                 ()=>hutSample=(hutSample+1)%GathererRules.Samples.Length);
             hutSampleLabel=Text("Sample",hutPanel.transform,"",new Vector2(520,40),
                 new Vector2(0,98),21,Color.white);
@@ -1437,7 +1436,7 @@ namespace VillageCompanion {
                 "Select one or two owned haulers nearby, then Assign",
                 new Vector2(650,36),new Vector2(0,44),20,Color.white);
             for(int i=0;i<4;i++){int row=i;
-                var button=TribeButton(hutPanel.transform,"",new Vector2(630,40),
+                var button=MenuButton(hutPanel.transform,"",new Vector2(630,40),
                     new Vector2(0,-5-i*46),()=>{int index=hutPage*4+row;
                         if(index>=hutCandidates.Count)return;
                         var c=hutCandidates[index];
@@ -1447,20 +1446,20 @@ namespace VillageCompanion {
                 hutWorkerButtons.Add(button);
                 hutWorkerLabels.Add(button.GetComponentInChildren<TextMeshProUGUI>());
             }
-            TribeButton(hutPanel.transform,"Previous",new Vector2(150,40),new Vector2(-170,-196),
+            MenuButton(hutPanel.transform,"Previous",new Vector2(150,40),new Vector2(-170,-196),
                 ()=>{hutPage=Math.Max(0,hutPage-1);nextHutRefresh=0f;});
-            TribeButton(hutPanel.transform,"Next",new Vector2(150,40),new Vector2(0,-196),
+            MenuButton(hutPanel.transform,"Next",new Vector2(150,40),new Vector2(0,-196),
                 ()=>{if((hutPage+1)*4<hutCandidates.Count)hutPage++;nextHutRefresh=0f;});
-            TribeButton(hutPanel.transform,"Assign",new Vector2(150,40),new Vector2(170,-196),
+            MenuButton(hutPanel.transform,"Assign",new Vector2(150,40),new Vector2(170,-196),
                 ()=>{string m;currentHut.Assign(Player.m_localPlayer,
                     new List<Villager>(hutSelection),out m);hutFeedback=m;});
-            TribeButton(hutPanel.transform,"Release workers",new Vector2(260,42),
+            MenuButton(hutPanel.transform,"Release workers",new Vector2(260,42),
                 new Vector2(-180,-252),()=>{string m;
                     // The workers are released only when Acquire succeeds; otherwise its message
                     // is shown.
                     if(currentHut.Acquire(Player.m_localPlayer,out m)){
                         currentHut.Release();m="Workers released.";}hutFeedback=m;});
-            TribeButton(hutPanel.transform,"Open output",new Vector2(260,42),
+            MenuButton(hutPanel.transform,"Open output",new Vector2(260,42),
                 new Vector2(180,-252),()=>{var h=currentHut;Close();h.Collect(Player.m_localPlayer);});
             Text("HutFooter",hutPanel.transform,
                 "Sample is consumed once per change · 3 days of storage\n"
@@ -1493,10 +1492,10 @@ namespace VillageCompanion {
                 var villager=hutCandidates[index];
                 // A villager counts as assigned when its ZDO id fills either of the hut's two
                 // slots.
-                var owner=currentHut.Slot(0)==villager.View.GetZDO().m_uid
+                var assigned=currentHut.Slot(0)==villager.View.GetZDO().m_uid
                     || currentHut.Slot(1)==villager.View.GetZDO().m_uid;
                 hutWorkerLabels[i].text=(hutSelection.Contains(villager)?"[Selected] ":"")
-                    +villager.Human.m_name+(owner?" · Assigned":"");
+                    +villager.Human.m_name+(assigned?" · Assigned":"");
             }
         }
     }

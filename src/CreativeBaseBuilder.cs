@@ -158,12 +158,12 @@ internal static class CreativeBaseBuilder
         Physics.SyncTransforms();
         var doorTread = TreadHeight(stair, -4.30f);
         var outerTread = TreadHeight(stair, -5.70f);
-        var flipped = 0f;
+        var stairYaw = 0f;
         // If the tread near the door is lower, the stair slopes the wrong way, so it is turned 180
         // degrees and realigned.
         if (doorTread < outerTread)
         {
-            flipped = 180f;
+            stairYaw = 180f;
             stair.transform.rotation = orientation * Quaternion.Euler(0, 180, 0);
             var bounds = Geometry(stair);
             var target = P(0, 0, -5);
@@ -178,7 +178,7 @@ internal static class CreativeBaseBuilder
         Plugin.Instance.Log($"CREATIVE BASE stair size={stairBounds.size:F2} floorTop={origin.y} treadNearDoor={doorTread} outerTread={outerTread}");
         // A second stair goes one tile further out, dropped by the first stair's height, with the
         // same turn.
-        Piece("wood_stair", 0, -stairBounds.size.y + 0.02f, -7, flipped, true);
+        Piece("wood_stair", 0, -stairBounds.size.y + 0.02f, -7, stairYaw, true);
 
         var door = Piece("wood_door", 0, 0, -4, 0, false).GetComponent<Door>();
         // Sets the door's saved state to 1 and then calls UpdateState through reflection, so the

@@ -94,9 +94,8 @@ namespace VillageCompanion
             // keeps catalog order stable between runs.
             List<GameObject> source = new List<GameObject>(ZNetScene.instance.m_prefabs);
             source.Sort(Compare);
-            foreach (GameObject prefabItem in source)
+            foreach (GameObject item in source)
             {
-                GameObject item = prefabItem;
                 if (item == null || item.name.StartsWith("VC_Dev_") || item == prefab ||
                     item.GetComponent<Character>() || item.GetComponent<ItemDrop>() || item.GetComponent<Projectile>()) continue;
                 Piece piece = item.GetComponent<Piece>();
@@ -148,10 +147,10 @@ namespace VillageCompanion
                 }
             }
 
-            int maxPages = 0;
+            int largestCategory = 0;
             int[] counts = new int[labels.Length];
             foreach (GameObject loaded in Table.m_pieces) counts[(int)loaded.GetComponent<Piece>().m_category]++;
-            foreach (int count in counts) maxPages = Math.Max(maxPages, count);
+            foreach (int count in counts) largestCategory = Math.Max(largestCategory, count);
             Plugin.Instance.Log("DEV BUILDER READY pieces=" + Table.m_pieces.Count + " categories=" + string.Join(",", counts) +
                 " recipe=false durability=false");
             // Catalog keeps the full set. Filter then cuts Table.m_pieces down to the first page.

@@ -30,8 +30,8 @@ internal static class GathererHut
   // Only the anchor's yaw is undone, so parts are stored relative to the hut facing forward; pitch
   // and roll of the anchor are ignored.
   Vector3 origin = anchor.transform.position; Quaternion inverse = Quaternion.Inverse(Quaternion.Euler(0f, anchor.transform.eulerAngles.y, 0f));
-  HutBlueprint bp = new HutBlueprint(); ZNetView[] all = UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None);
-  foreach (ZNetView z in all)
+  HutBlueprint bp = new HutBlueprint();
+  foreach (ZNetView z in UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None))
   {
    if (!z.IsValid() || z.GetComponent<Character>() != null || z.GetComponent<ItemDrop>() != null) continue;
    if (z.GetComponent<Piece>() == null && z.GetComponent<Plant>() == null && z.GetComponent<Pickable>() == null) continue;

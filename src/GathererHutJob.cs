@@ -277,8 +277,8 @@ namespace VillageCompanion {
             var pool = Pool();
             var resource = pool.Count == 0 ? "No supported forage in this biome; supply a sample." :
                 string.Join(", ", pool.ConvertAll(Label).ToArray());
-            var elegible = EligibleWorkers();
-            return elegible + "/2 haulers assigned · " + GathererRules.MorningYield(Members(), elegible) + " items each morning\n" +
+            var eligible = EligibleWorkers();
+            return eligible + "/2 haulers assigned · " + GathererRules.MorningYield(Members(), eligible) + " items each morning\n" +
                 (Sample == "" ? "Biome mode: " : "Sample mode: ") + resource + "\nOutput " + Stock() + "/" + GathererRules.Capacity(Members()) +
                 " · Sleep preserves yield; no offline catch-up";
         }
@@ -320,8 +320,7 @@ namespace VillageCompanion {
             point += hut.transform.right * (side == 0 ? -1.5f : 1.5f);
             if (Vector3.Distance(worker.transform.position, point) < 1.4f) worker.Human.SetMoveDir(Vector3.zero);
             else {
-                var move = AccessTools.Method(typeof(BaseAI), "MoveTo", new[] { typeof(float), typeof(Vector3), typeof(float), typeof(bool) });
-                move.Invoke(monster, new object[] { dt, point, 1f, false });
+                AccessTools.Method(typeof(BaseAI), "MoveTo", new[] { typeof(float), typeof(Vector3), typeof(float), typeof(bool) }).Invoke(monster, new object[] { dt, point, 1f, false });
             }
             return true;
         }
@@ -406,8 +405,7 @@ namespace VillageCompanion {
                 string reason;
                 Check(hut.Acquire(player, out reason), "temporary hut ownership");
                 for (var i = 0; i < 2; i++) {
-                    var spawned = Plugin.Instance.SpawnAt(hut.WorkPoint + new Vector3(i * 2f, 0f, 0f), "morning test");
-                    workers.Add(spawned);
+                    workers.Add(Plugin.Instance.SpawnAt(hut.WorkPoint + new Vector3(i * 2f, 0f, 0f), "morning test"));
                 }
             } catch (System.Exception e) { Plugin.Instance.Log("MORNING TEST ERROR setup " + e); failed = true; }
             yield return new WaitForSeconds(4f);
@@ -419,9 +417,9 @@ namespace VillageCompanion {
                         Check(worker.TryClaim(player), "worker claim");
                         Check(VillagerClasses.Set(worker, "haul"), "hauler class");
                     }
-                    var match = hut.transform.position + new Vector3(0f, 0.2f, 3f);
-                    player.transform.position = match;
-                    player.GetComponent<Rigidbody>().position = match;
+                    var playerSpot = hut.transform.position + new Vector3(0f, 0.2f, 3f);
+                    player.transform.position = playerSpot;
+                    player.GetComponent<Rigidbody>().position = playerSpot;
                     Check(hut.Assign(player, new List<Villager> { workers[0] }, out reason), "one-hauler assignment: " + reason);
                     // Negative day numbers are used so they fall below any real day and never
                     // collide with the saved marker.

@@ -144,8 +144,8 @@ namespace VillageCompanion
             ZDO best = null; float score = float.MaxValue;
             foreach (var anchor in Anchors())
             {
-                long created = Owner(anchor);
-                if (created == 0L || !VillagerClaim.Allows(created, owner)) continue;
+                long anchorOwner = Owner(anchor);
+                if (anchorOwner == 0L || !VillagerClaim.Allows(anchorOwner, owner)) continue;
                 if (token != "" && anchor.GetString(Token, "") == token) return anchor;
                 var d = (anchor.GetPosition() - position).sqrMagnitude;
                 if (d < score) { score = d; best = anchor; }

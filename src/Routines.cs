@@ -22,7 +22,7 @@ bool missing=anchor==null&&(z.GetBool("vc_anchorMissing",false)||(expected!=""&&
 if(missing)z.Set("vc_anchorMissing",true);
 // The settlement key can change when an anchor is replaced, so the saved anchor point is searched
 // as a fallback; a match within 4 m is adopted and its key overwrites the old one.
-if(missing){var exact=Settlement.Find(claimant,z.GetVec3("vc_anchorPoint",transform.position),"");if(exact!=null&&Vector3.Distance(exact.GetPosition(),z.GetVec3("vc_anchorPoint",transform.position))<4F){anchor=exact;z.Set("vc_settlement",exact.GetString("vc_settlement",exact.m_uid.ToString()));z.Set("vc_anchorMissing",false);missing=false;}}
+if(missing){var nearest=Settlement.Find(claimant,z.GetVec3("vc_anchorPoint",transform.position),"");if(nearest!=null&&Vector3.Distance(nearest.GetPosition(),z.GetVec3("vc_anchorPoint",transform.position))<4F){anchor=nearest;z.Set("vc_settlement",nearest.GetString("vc_settlement",nearest.m_uid.ToString()));z.Set("vc_anchorMissing",false);missing=false;}}
 // Pausing happens at night or when the anchor is missing or unknown; by day with a found anchor
 // the worker runs its normal AI, and MonsterAI.UpdateAI stays blocked only while vc_workerPaused
 // is set.
@@ -32,10 +32,10 @@ bool pause=!(!missing&&!Settlement.Night)||anchor==null;
 if(!missing){z.Set("vc_rebuildWood",0);z.Set("vc_rebuildStone",0);}
 SetState(pause,pause&&Settlement.Night&&z.GetBool("vc_workerSleeping",false),missing?"Rebuilding summon anchor":anchor==null?"Needs a summon anchor":Settlement.Night?"Going to sleep":"");
 if(!pause)return;
-var mining=GetComponent<VillagerMiner>();mining.SuspendForRoutine();
+GetComponent<VillagerMiner>().SuspendForRoutine();
 // The targets are cleared on every paused frame because the AI update is skipped, so they would
 // otherwise stay set.
-ai.SetFollowTarget(null);AccessTools.Field(typeof(MonsterAI),"m_targetCreature").SetValue(ai,null);var stc=AccessTools.Field(typeof(MonsterAI),"m_targetStatic");if(stc!=null)stc.SetValue(ai,null);
+ai.SetFollowTarget(null);AccessTools.Field(typeof(MonsterAI),"m_targetCreature").SetValue(ai,null);var targetStatic=AccessTools.Field(typeof(MonsterAI),"m_targetStatic");if(targetStatic!=null)targetStatic.SetValue(ai,null);
 if(missing&&!Settlement.Night){Repair(z);return;}
 if(anchor==null&&!missing){villager.Human.SetMoveDir(Vector3.zero);return;}
 // Each worker sleeps at a fixed spot around the anchor, derived from a stable name hash: hash 725
@@ -49,7 +49,7 @@ if(arrived)villager.Human.SetMoveDir(Vector3.zero);else Move.Invoke(ai,new objec
 private void SetState(bool paused,bool sleeping,string text){var z=villager.View.GetZDO();bool old=z.GetBool("vc_workerPaused",false);z.Set("vc_workerPaused",paused);z.Set("vc_workerSleeping",sleeping);Status=text;
 var zsync=GetComponent<ZSyncAnimation>();if(zsync!=null){zsync.SetBool("sleeping",sleeping);}
 // On unpause, a guard gets its patrol point set again at vc_home, since the routine moved it away.
-if(old&&!paused){ai.SetFollowTarget(null);if(z.GetString("vc_mode","")=="guard"){var patrol=AccessTools.Method(typeof(BaseAI),"SetPatrolPoint",new[]{typeof(Vector3)});patrol.Invoke(ai,new object[]{z.GetVec3("vc_home",transform.position)});}}
+if(old&&!paused){ai.SetFollowTarget(null);if(z.GetString("vc_mode","")=="guard"){AccessTools.Method(typeof(BaseAI),"SetPatrolPoint",new[]{typeof(Vector3)}).Invoke(ai,new object[]{z.GetVec3("vc_home",transform.position)});}}
 }
 private static ItemDrop Resource(string key){var prefab=ObjectDB.instance.GetItemPrefab(key);return prefab==null?null:prefab.GetComponent<ItemDrop>();}
 private void Repair(ZDO data){var sharedInventory=villager.Human.GetInventory();var wood=Resource("Wood");var stone=Resource("Stone");if(wood==null||stone==null)return;
@@ -77,9 +77,9 @@ var prefab=ZNetScene.instance.GetPrefab("VC_SummonAnchor");if(prefab==null)retur
 // This check runs after the lease is held, so a ward keeps the lease until it expires, without any
 // placement happening.
 if(!PrivateArea.CheckAccess(destination,0F,false,true)){Status+=" · blocked by a ward";return;}
-var obj=UnityEngine.Object.Instantiate(prefab,destination,data.GetQuaternion("vc_anchorRotation",Quaternion.identity));var nv=obj.GetComponent<ZNetView>().GetZDO();if(nv==null){UnityEngine.Object.Destroy(obj);return;}
+var obj=UnityEngine.Object.Instantiate(prefab,destination,data.GetQuaternion("vc_anchorRotation",Quaternion.identity));var anchorData=obj.GetComponent<ZNetView>().GetZDO();if(anchorData==null){UnityEngine.Object.Destroy(obj);return;}
 obj.GetComponent<Piece>().SetCreator(data.GetLong("vc_claimant",0),default(Splatform.PlatformUserID));
-nv.Set("vc_settlement",data.GetString("vc_settlement",""));nv.Set("vc_anchorOwner",data.GetLong("vc_claimant",0));nv.Set("creator",data.GetLong("vc_claimant",0));
+anchorData.Set("vc_settlement",data.GetString("vc_settlement",""));anchorData.Set("vc_anchorOwner",data.GetLong("vc_claimant",0));anchorData.Set("creator",data.GetLong("vc_claimant",0));
 // Materials are removed only after the anchor object has a ZDO; an earlier return leaves the stock
 // untouched for the next try.
 sharedInventory.RemoveItem(wood.m_itemData.m_shared.m_name,5);sharedInventory.RemoveItem(stone.m_itemData.m_shared.m_name,2);villager.SaveNow();

@@ -154,9 +154,9 @@ namespace VillageCompanion
             // The owner re-applies sleep each frame while asleep and performs the single wake-up
             // after expiry, also dropping the rope.
             if (View.IsOwner()) { if (sleeping) ApplySleep(true); else if (Data.GetBool("vc_koVisual")) { Data.Set("vc_koDrag", 0L); ApplySleep(false); } }
-            long owner = Data.GetLong("vc_koDrag"); Player holder = null;
+            long holderID = Data.GetLong("vc_koDrag"); Player holder = null;
             // The rope holder only counts while the animal sleeps and the holder is alive.
-            if (sleeping && owner != 0) foreach (var p in Player.GetAllPlayers()) if (p.GetPlayerID() == owner && !p.IsDead()) { holder = p; break; }
+            if (sleeping && holderID != 0) foreach (var p in Player.GetAllPlayers()) if (p.GetPlayerID() == holderID && !p.IsDead()) { holder = p; break; }
             SetDragPhysics(holder != null);
             if (rope != null) rope.enabled = holder != null;
             if (holder == null) return;
@@ -173,10 +173,10 @@ namespace VillageCompanion
         {
             // Only the view owner moves the body; other clients see the synced position.
             if (Data == null || !View.IsOwner() || !Sleeping) return;
-            long owner = Data.GetLong("vc_koDrag");
-            if (owner == 0) return;
+            long holderID = Data.GetLong("vc_koDrag");
+            if (holderID == 0) return;
             Player holder = null;
-            foreach (var p in Player.GetAllPlayers()) if (p.GetPlayerID() == owner && !p.IsDead()) { holder = p; break; }
+            foreach (var p in Player.GetAllPlayers()) if (p.GetPlayerID() == holderID && !p.IsDead()) { holder = p; break; }
             // Moving beyond 12 m or the holder dying releases the rope.
             if (holder == null || Vector3.Distance(holder.transform.position, transform.position) > 12f)
             {
@@ -245,8 +245,8 @@ namespace VillageCompanion
                 sleepingVisual.localRotation = visualRotation * Quaternion.Euler(0, 0, 85);
                 sleepingVisual.localPosition = visualPosition;
                 // Rest the lowest skinned mesh just above the bottom of the collider.
-                var flat = sleepingVisual.GetComponentsInChildren<Renderer>(); float bottom = float.MaxValue;
-                foreach (var item in flat) if (item is SkinnedMeshRenderer && item.enabled) bottom = Mathf.Min(bottom, item.bounds.min.y);
+                var renderers = sleepingVisual.GetComponentsInChildren<Renderer>(); float bottom = float.MaxValue;
+                foreach (var renderer in renderers) if (renderer is SkinnedMeshRenderer && renderer.enabled) bottom = Mathf.Min(bottom, renderer.bounds.min.y);
                 var collider = GetComponent<Collider>();
                 if (collider != null && bottom != float.MaxValue) sleepingVisual.position += Vector3.up * (collider.bounds.min.y + .03f - bottom);
             }
