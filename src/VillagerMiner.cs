@@ -191,9 +191,9 @@ namespace VillageCompanion
             bool inside = Data.GetBool("vc_mineInside", false);
             if (resting)
             {
-                // Coming out for rest also resets the stuck timer, and resting keeps it fresh, so
-                // walking back in afterwards is not judged against time spent inside or resting.
-                if (inside) { Data.Set("vc_mineInside", false); SetHidden(false); Teleport(current.Exit(slot)); villager.SaveNow(); noProgressSince = Time.time; lastProgress = transform.position; }
+                // Coming out for rest resets the progress point, and resting keeps the stuck timer
+                // fresh, so walking back in afterwards is not judged against time spent inside or resting.
+                if (inside) { Data.Set("vc_mineInside", false); SetHidden(false); Teleport(current.Exit(slot)); villager.SaveNow(); lastProgress = transform.position; }
                 Status = "Resting outside"; noProgressSince = Time.time;
                 AccessTools.Method(typeof(BaseAI), "RandomMovementArroundPoint", new[] { typeof(float), typeof(Vector3), typeof(float), typeof(bool) }).Invoke(ai, new object[] { Time.deltaTime, current.Exit(slot), 1.5f, false });
                 return;
